@@ -1,0 +1,19 @@
+using System;
+
+namespace FileWatcher
+{
+    /// <summary>
+    /// Event data telling handlers whether the path is currently available.
+    /// </summary>
+    public class PathAvailablitiyEventArgs : EventArgs
+    {
+        private bool _available;
+
+        public bool PathIsAvailable { get { return _available; } set { _available = value; } }
+        public PathAvailablitiyEventArgs(bool available): base() 
+        {
+            PathIsAvailable = available;
+        }
+
+    }
+}
