@@ -173,6 +173,13 @@ namespace BraleLio
 					sc = myParent.SelectedFireControlFC.ScanModulesComplete();
 					Application.DoEvents();
 				} while (sc == null);
+				// The scan gives the loaded pins; the script compare then marks the pins the script uses.
+				myParent.SelectedFireControlFC.ScriptCompare();
+				do
+				{
+					sc = myParent.SelectedFireControlFC.ScriptCompareComplete();
+					Application.DoEvents();
+				} while (sc == null);
 				// The result is stored under the controller name before FillList runs, because
 				// FillList reads from FCScanStatus rather than from its argument.
 				myParent.FCScanStatus[myParent.SelectedFireControlFC.GetName()] = sc;

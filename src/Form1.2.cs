@@ -363,7 +363,7 @@ namespace BraleLio
                     if (selectName != null)
                     {
                         viewCtrlModPin.SelectedNode = parentNode;
-                        _selectedSystemFC = selectName;
+                        _selectedCtrlFC = selectName;
                         comboManualFireFC.Text = selectName;
                     }
                 }

@@ -50,9 +50,8 @@ namespace BraleLio
         private long GetCurrentMacroFiringTime()
         {
             long msTime = -1;
-            // The scan stops one row short of the end, so the last script row is never examined.
-            // If the index starts at or past Count - 1, the method returns -1 at once.
-            while (macroCurrFiringIndex < listScript.Count - 1)
+            // If the index starts at or past Count, the method returns -1 at once.
+            while (macroCurrFiringIndex < listScript.Count)
             {
                 int rowMacroId = -1;
                 msTime = -1;
@@ -804,7 +803,7 @@ namespace BraleLio
                             row = localCopyScript[rowIndex];
                             item = itemScan;
                             row.isFired = true;
-                            if (item.BackColor != Color.Pink && item.BackColor != Color.LightBlue)
+                            if (item.BackColor != Color.LightPink && item.BackColor != Color.LightBlue)
                             {
                                 item.BackColor = Color.LightBlue;
                             }

@@ -504,6 +504,7 @@ namespace BraleLio
 
             clock.Start();
             string controlName = listScript[showCurrFiringIndex]["CONTROL"];
+            if (string.IsNullOrWhiteSpace(controlName)) controlName = "<blank>";
             foreach (IFieldController fc in FCNames.Values)
             {
                 if ((fc != null) && (controlName == fc.GetName()) && (fc.isScriptFileLoaded() == true))
@@ -894,12 +895,12 @@ namespace BraleLio
             string module = null;
             string pinNum = null;
 
-            // The time column name depends on the script format. FIRE TIME and TIME hold
-            // HH:MM:SS:FF text; MS holds milliseconds.
+            // The time column name depends on the script format. FIRE TIME holds hh:mm:ss.mmm
+            // text, TIME holds HH:MM:SS:FF text; MS holds milliseconds.
             if (listView.Columns.ContainsKey("FIRE TIME"))
             {   // we're using the EIC script file
                 string hhumd = item.SubItems[listView.Columns["FIRE TIME"].Index].Text;
-                nextFiringTime = ScriptFile.GetMSfromHHMMSSFF(hhumd);
+                nextFiringTime = ScriptFile.GetMSfromHHMMSSMS(hhumd);
             }
             else if (listView.Columns.ContainsKey("MS"))
             {   // we're using the FD script file

@@ -896,11 +896,10 @@ namespace BraleLio
                     cboComPorts.DisplayMember = "Value";
                     cboComPorts.ValueMember = "Key";
 
-                    // IndexOf looks for the saved port among the bound items, which are key/value
-                    // pairs, so a plain port name may not match. When nothing matches, the first
-                    // port is saved and selected. An empty scan leaves the last list and the
+                    // The saved port is looked up among the bound keys. When nothing matches, the
+                    // first port is saved and selected. An empty scan leaves the last list and the
                     // button as they were.
-                    int index = cboComPorts.Items.IndexOf(utils.IniGetValue(FDUtilities.IniKeys.PortName));
+                    int index = list.Keys.ToList().IndexOf(utils.IniGetValue(FDUtilities.IniKeys.PortName));
                     if (index == -1)
                     {
                         if (list.Count > 0)
@@ -968,13 +967,11 @@ namespace BraleLio
                 MessageBox.Show(String.Format("Problem with creation of FC Name {0} : {1}.", controller, exc.Message));
                 return;
             }
-            // SelectedSystemFC is the last controller opened, not the name in the box, yet the
-            // name in the box is the one set to null.
-            if (SelectedSystemFC != null)
+            if (FCNames[controller] != null)
             {
                 try
                 {
-                    SelectedSystemFC.CloseWorkThread();
+                    FCNames[controller].CloseWorkThread();
                     FCNames[controller] = null;
                     UpdateSystemViewNodeInfo(controller);
                     UpdateFireControlViewNodeInfo(controller);

@@ -573,7 +573,7 @@ namespace BraleLio
                 if (hasSeenHeartbeat)
                     hasSeenHeartbeat = false;
                 else
-                    PauseClick();
+                    SyncPause();
             }
         }
 

@@ -185,7 +185,7 @@ namespace BraleLio {
                 rect.Y = rect.Y + listDMXDevices.Top;
                 rect.X = rect.X + listDMXDevices.Left;
                 comboSDColumns.Bounds = rect;
-                comboSDColumns.Text = lvItem.Text;
+                comboSDColumns.Text = lvItem.SubItems[DMXListCol.SDCol].Text;
                 comboSDColumns.Visible = true;
                 // Raises the editor above the list so it draws over the clicked cell.
                 comboSDColumns.BringToFront();
