@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using FileWatcher;
-using LivePresets;
 
 namespace BraleLio
 {
@@ -664,7 +663,7 @@ namespace BraleLio
 
             private void WriteFile(string controllerNumber)
             {
-                string ver = "v" + Version.GetVersion();
+                string ver = "v" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
                 StreamWriter file = new StreamWriter("C" + controllerNumber + ".fdl");
                 try
                 {
@@ -786,7 +785,7 @@ namespace BraleLio
                 else if (y == null) return 1;
                 else
                 {
-                    if (x.MS == y.MS) return (-1);
+                    if (x.MS == y.MS) return (0);
                     else if (x.MS > y.MS) return (1);
                     else return (-1);
                 }
@@ -1075,7 +1074,7 @@ namespace BraleLio
                                 string colHeader = cols[i];
                                 if (colHeader.EndsWith("!"))
                                 {
-                                    colHeader = colHeader.Substring(0, colHeader.Length - 2);
+                                    colHeader = colHeader.Substring(0, colHeader.Length - 1);
                                 }				
                                 lockLabels.Add(colHeader);
                             }
@@ -1434,13 +1433,11 @@ namespace BraleLio
                                 time = 0;
                                 Int64.TryParse(row["MS"], out time);
                                 // The first row carrying a macro number creates the macro. Its
-                                // start time is that row's MS and its start index is the number of
-                                // controllers seen so far.
+                                // start time is that row's MS and its start index is that row's
+                                // index in the script.
                                 if (!macroNums.Contains(macNum))
                                 {
-                                    // The start index stored here is FDScripts.Count when the
-                                    // macro is first met.
-                                    test = FDScripts.Count;
+                                    test = row.Index;
                                     macroNums.Add(macNum);
                                     string evDesc = row["EVENT DESCRIPTION"];
                                     if (evDesc.Length > 20) evDesc = evDesc.Substring(0, 20);
