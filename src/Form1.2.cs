@@ -335,7 +335,7 @@ namespace BraleLio
                             parentNode.Nodes.Add("COMPORTSTATUS");
                             // TestConnection is called each time the tree refreshes, so redrawing
                             // the node talks to the port.
-                            parentNode.Nodes[i++].Text = (FCNames[name].TestConnection() == FC_ERROR.NONE) ? "Comport OK" : "COMPORT NOT WORKING!";
+                            parentNode.Nodes[i++].Text = (FCNames[name].TestConnection() == ComPortStatus.COM_OK) ? "Comport OK" : "COMPORT NOT WORKING!";
                             if (FCNames[name].doesSupportModulePowerUp())
                             {
                                 parentNode.Nodes.Add("POWERSTATUS");

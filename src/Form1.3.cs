@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using System.Text;
 using log4net;
 using System.Drawing;
-using FDUtilities;
+using static BraleLio.FDUtilities;
 using Multimedia.Midi;
 
 namespace BraleLio
@@ -493,7 +493,7 @@ namespace BraleLio
             // a press on any channel is accepted.
             if ((int)command == 0x90)  // 144 = ON, REGARDLESS of MIDI CHANNEL
             {
-                Form1.midi_Key key = midiKeypad.GetMidiKeyMap(channel, note);
+                midi_Key key = midiKeypad.GetMidiKeyMap(channel, note);
                 // Feature numbers start at 1, while list rows start at 0, so feature 1 selects row
                 // 0.
                 listMacros.Items[key.FDFeature.Feature - 1].Selected = true;
@@ -735,9 +735,9 @@ namespace BraleLio
                         // The absolute fire time is converted to an offset from the macro's start.
                         // For example, a cue at 00:01:30.000 in a macro starting at 00:01:00.000
                         // shows as 00:00:30.000.
-                        long lMsTime = FDUtilities.ScriptFile.GetMSfromHHMMSSMS(msTime);
+                        long lMsTime = ScriptFile.GetMSfromHHMMSSMS(msTime);
                         lMsTime = lMsTime - macro.macroStartTime;
-                        string convMsTime = FDUtilities.ScriptFile.GetHHMMSSmsfromMS(lMsTime);
+                        string convMsTime = ScriptFile.GetHHMMSSmsfromMS(lMsTime);
                         Lvitem.SubItems[listViewMacro.Columns["FIRE TIME"].Index].Text = convMsTime;
                         // Later refreshes read the script row index back from Name, so Name has to
                         // stay parseable as an int.
@@ -968,7 +968,7 @@ namespace BraleLio
             try
             {
                 mappingMacroMidi = true;
-                Form1.MapMidi frmMidi = new Form1.MapMidi(this, midiKeypad, MIDI_BUTTON_GROUPS.Macro, SelectedMacro());
+                MapMidi frmMidi = new MapMidi(this, midiKeypad, MIDI_BUTTON_GROUPS.Macro, SelectedMacro() + 1);
                 frmMidi.ShowDialog();
             }
             finally

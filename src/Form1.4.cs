@@ -215,8 +215,6 @@ namespace BraleLio
 
         }
 
-        bool mappingMidi = false;
-
         private void SettingsMidiSetup()
         {
             // While the setup dialog is open, keypad system keys are ignored (see

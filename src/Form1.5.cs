@@ -1126,7 +1126,7 @@ namespace BraleLio
                             SelectedSystemFC.DownloadScriptToController(scriptFile.FDScripts[SelectedSystemFC.GetName()]);
                         }
                     }
-                    else if (FCNames[controller].TestConnection() != ACK.OK)
+                    else if (FCNames[controller].TestConnection() != ComPortStatus.COM_OK)
                     {
                         Log.Warn("TestConnection Failed! - " + controller + " IS NOT Connected!");
                         DialogResult dialogResult = MessageBox.Show("Connection failed to establish with Field Controller.  Do you wish to continue reconnect?", "Connection Failure", MessageBoxButtons.YesNo);

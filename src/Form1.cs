@@ -7,11 +7,8 @@ using System.Xml.XPath;
 
 using log4net;
 
-using BraleLio.TreeViewExtenders;
 using Microsoft.Win32;
-using Sanford.Multimedia.Midi;
 
-using RDAcctWizard;
 using System.Media;
 using GradientTabControl;
 

@@ -265,7 +265,7 @@ namespace BraleLio
         private bool refreshInProgress = false;                 // indicator that we haven't returned from the SyncScriptSave yet
 
         private System.Windows.Forms.Timer bgShowWorkerTimer;   // the background show thread that first opens all comports and waits for them to open
-        private ShowStates showCurrState = ShowStates.SHOW_NONE;
+        private ShowStates showCurrState = ShowStates.Waiting;
         private int showCurrFiringIndex;        // current line actually firing, FIRE-PIN->SDFC->SIC->ARM->FIRE->FIRED
         public Dictionary<String, ScanCompare> FCScanStatus = new Dictionary<String, ScanCompare>();     // keep track of scanned modules vs. last downloaded
         private string _selectedSystemFC;

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using Multimedia.Midi;
 using Microsoft.Win32;
 using System.Xml.Serialization;
-using LicenseValidator;
 
 namespace BraleLio
 {

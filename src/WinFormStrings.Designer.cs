@@ -261,6 +261,18 @@ namespace BraleLio {
             }
         }
         
+        internal static string STR_NotPowered {
+            get {
+                return ResourceManager.GetString("STR_NotPowered", resourceCulture);
+            }
+        }
+        
+        internal static string STR_OutOfRange {
+            get {
+                return ResourceManager.GetString("STR_OutOfRange", resourceCulture);
+            }
+        }
+        
         internal static string STR_Pause {
             get {
                 return ResourceManager.GetString("STR_Pause", resourceCulture);
