@@ -20,9 +20,9 @@ namespace BraleLio
 	{
 		public string DeviceType = string.Empty;
 		/// <summary>
-		/// DurationChannel may be null when the device type has no duration channel.
+		/// DurationChannel is NONE when the device type has no duration channel.
 		/// </summary>
-		public DMXSDColumns DurationChannel = null;
+		public DMXSDColumns DurationChannel = DMXSDColumns.NONE;
 		//<Channel, SDColumn>  Map between DMX Channels and SD Columns.
 		public SerializableDictionary<int, DMXSDColumns> Map = new SerializableDictionary<int, DMXSDColumns>();
 

@@ -529,11 +529,11 @@ namespace BraleLio
             // We are good
             if (fieldMaster.IsArmed == true)
             {
-                fieldMaster.SystemState = (int)FTEKStates.Armed;
+                fieldMaster.SystemState = (int)FTEKSystemStates.Armed;
             }
             else
             {
-                fieldMaster.SystemState = (int)FTEKStates.Interrogation;
+                fieldMaster.SystemState = (int)FTEKSystemStates.Interrogation;
             }
 
             return true;

@@ -4,7 +4,7 @@ using System.Threading;
 namespace BraleLio
 {
     /// <summary>
-    /// Wraps one OpenDMX device: opens it by numeric port, refreshes it from a timer every
+    /// Wraps one OpenDMX device: opens it by its location id, refreshes it from a timer every
     /// DMX_CYCLE_MS, and caps channel values at one byte.
     /// </summary>
     public class OpenDMXComms
@@ -64,13 +64,14 @@ namespace BraleLio
 
         public bool Open()
         {
-            uint port;
-            // cpPortName must hold a plain unsigned number; an empty or non-numeric name fails
-            // here and Open() returns false.
-            if (uint.TryParse(cpPortName, out port))
+            // cpPortName holds the device's location id as the port list shows it
+            // (DMXPort.PhysicalPortId); the device is opened at its current position in the
+            // device list. An unknown id fails here and Open() returns false.
+            int port = Array.FindIndex(OpenDMX.GetPorts(), p => p.PhysicalPortId == cpPortName);
+            if (port >= 0)
             {
-                _ComPort = new OpenDMX(port, Log, comType);
-                if (_ComPort.GetStatus() == FTStatus.Ok)
+                _ComPort = new OpenDMX((uint)port, Log, comType);
+                if (_ComPort.GetStatus() == FT_STATUS.FT_OK)
                 {
                     _foundValidCommPort = true;
 

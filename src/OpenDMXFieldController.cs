@@ -832,9 +832,7 @@ namespace BraleLio
                 }
                 else
                 {
-                    // This clears mod while durations were added on mod+5, so any timer on mod+5
-                    // is left in place.
-                    deviceDurations.Clear(mod);
+                    deviceDurations.Clear((UInt16)(mod + 5));
                 }
             }
 
@@ -1073,9 +1071,10 @@ namespace BraleLio
         }
 
         /// <summary>
-        /// Data-driven device: map.Map[i] says which script column feeds channel mod+i for the
-        /// first 15 channels. Columns without a value (-1) leave their channel untouched. The
-        /// channel holding map.DurationChannel is the one timed or cleared.
+        /// Data-driven device: map.Map[i + 1] (the dialog's channel i + 1) says which script
+        /// column feeds channel mod+i for the first 15 channels. Columns without a value (-1)
+        /// leave their channel untouched. The channel holding map.DurationChannel is the one
+        /// timed or cleared.
         /// </summary>
         bool CustomDMXDevice(string devType, DMXArgs args)
         {
@@ -1085,7 +1084,7 @@ namespace BraleLio
                 short durSlot = -1;
                 for(short i = 0; i < 15; i++)
                 {
-                    DMXSDColumns mapdata = map.Map[i];
+                    DMXSDColumns mapdata = map.Map[i + 1];
                     short value = -1;
                     switch (mapdata)
                     {
@@ -1150,9 +1149,9 @@ namespace BraleLio
                     }
                 }
 
-                // If DurationChannel is not INVALID but does not occur in the first 15 slots,
+                // If DurationChannel is not NONE but does not occur in the first 15 slots,
                 // durSlot stays -1 and the timer lands on mod-1.
-                if ((args.dur > 0) && (map.DurationChannel != DMXSDColumns.INVALID))
+                if ((args.dur > 0) && (map.DurationChannel != DMXSDColumns.NONE))
                 {
                     DateTime now = DateTime.Now;
                     DateTime end = now.AddMilliseconds(args.dur);
@@ -1161,7 +1160,7 @@ namespace BraleLio
                     deviceDurations.Add(chann, end);
                     LogDebug("Adding CustomType {0} device to duration queue: @ {1}", devType, end.ToString("hh:mm:ss.fff"));
                 }
-                else if (map.DurationChannel != DMXSDColumns.INVALID)
+                else if (map.DurationChannel != DMXSDColumns.NONE)
                 {
                     UInt16 chann = (UInt16)(args.mod + durSlot);
                     deviceDurations.Clear(chann);
@@ -1392,9 +1391,8 @@ namespace BraleLio
 
             lock (firingScript)
             {
-                // Only returns a cue when the cursor is at 2 or higher, so with the cursor at 1
-                // nothing is refired.
-                if (currentFiringIndex > 1)
+                // Returns the cue before the cursor, so nothing is refired before the first cue.
+                if (currentFiringIndex > 0)
                 {
                     fdl = firingScript[currentFiringIndex - 1];
                 }

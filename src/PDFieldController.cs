@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.IO.Ports;
 using log4net;
-using ScriptFile;
+using static BraleLio.ScriptFile;
 
 namespace BraleLio
 {
@@ -444,7 +444,7 @@ namespace BraleLio
         /// <summary>
         /// Sends a status request to each module and reads two reply bytes. A module that doesn't
         /// answer within the read timeout is skipped without a message. The result is reported as a
-        /// per-pin found or blown map.
+        /// per-pin loaded or empty map.
         /// </summary>
         private void DoScanModules()
         {
@@ -500,15 +500,15 @@ namespace BraleLio
                             scanlist.Add(String.Format(parentForm.rmGetString("STR_Module") + " {0:X2}::{1}", module, PinStatusToString(bResult)));
                         
                             byte[] flipped = FlipPinBits(bResult);
-                            // After flipping, a set bit means the pin reads as blown. Byte 1 is
-                            // the high byte, so pins 0 to 7 come from byte 0.
+                            // After flipping, a set bit means a loaded pin, as pinsFound counts
+                            // them. Byte 1 is the high byte, so pins 0 to 7 come from byte 0.
                             short retVal = (short)((flipped[1] << 8) + flipped[0]);
 
                             ModulesAndPins.AddModule(module, Pyro.MAX_PIN + 1);
                             for (short p = 0; p < Pyro.MAX_PIN + 1; p++ )
                             {
                                 short mask = (short)(1 << p);
-                                ModulesAndPins.Modules[module].SetPinStatus(p, (retVal & mask) == 0 ? PinStatus.ScanPinStatus.PinFound : PinStatus.ScanPinStatus.PinBlown);
+                                ModulesAndPins.Modules[module].SetPinStatus(p, (retVal & mask) == 0 ? PinStatus.ScanPinStatus.EmptyPin : PinStatus.ScanPinStatus.PinLoaded);
                             }
                             Thread.Sleep(1);
                             
@@ -843,9 +843,9 @@ namespace BraleLio
                 return (null);
 
             BraleLioLine sdc = null;
-            // Returns the line just before the current position, so it needs an index of 2 or
-            // more. The line at index 0 is never returned.
-            if (currentFiringIndex > 1)
+            // Returns the line just before the current position, so nothing is refired before
+            // the first cue.
+            if (currentFiringIndex > 0)
             {
                 sdc = firingScript[currentFiringIndex - 1];
             }

@@ -169,7 +169,16 @@ namespace BraleLio
         Armed,
         Play,
         Pause,
-        Stop
+        Stop,
+        Interrogation
+    }
+
+    /// <summary>
+    /// A PyroDigital module has 16 pins, 0 to MAX_PIN.
+    /// </summary>
+    public static class Pyro
+    {
+        public const int MAX_PIN = 15;
     }
 
     public enum DummyStates
