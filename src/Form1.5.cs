@@ -892,6 +892,8 @@ namespace BraleLio
                 }
                 if (list.Count > 0)
                 {
+                    // Read before binding, whose selection change saves the first port.
+                    string savedPort = utils.IniGetValue(FDUtilities.IniKeys.PortName);
                     cboComPorts.DataSource = new BindingSource(list, null);
                     cboComPorts.DisplayMember = "Value";
                     cboComPorts.ValueMember = "Key";
@@ -899,7 +901,7 @@ namespace BraleLio
                     // The saved port is looked up among the bound keys. When nothing matches, the
                     // first port is saved and selected. An empty scan leaves the last list and the
                     // button as they were.
-                    int index = list.Keys.ToList().IndexOf(utils.IniGetValue(FDUtilities.IniKeys.PortName));
+                    int index = list.Keys.ToList().IndexOf(savedPort);
                     if (index == -1)
                     {
                         if (list.Count > 0)
