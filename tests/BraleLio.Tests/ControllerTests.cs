@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using BraleLio;
 using log4net;
 using Xunit;
+using static BraleLio.Tests.TestSupport;
 
 namespace BraleLio.Tests
 {
@@ -110,29 +111,6 @@ namespace BraleLio.Tests
             return line;
         }
 
-        static bool Pump(Func<bool> done, int ms)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms)
-            {
-                Application.DoEvents();
-                if (done())
-                    return true;
-                Thread.Sleep(10);
-            }
-            return done();
-        }
-
-        static void Call(object target, string method, params object[] args)
-        {
-            target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
-        }
-
-        static Control Control(Form form, string name)
-        {
-            return form.Controls.Find(name, true).Single();
-        }
-
         [Fact]
         public void PyroDigitalScanShowsLoadedPinsAndComparesToScript()
         {
@@ -208,12 +186,6 @@ namespace BraleLio.Tests
             fc.SetClockSync(2000);          // cue 2: Par3 at 20, PIN 180, CUSTOM2 40, CUSTOM3 90
             fc.FireCueAndAdvance();
             Assert.True(Pump(() => FrameHas(20, 180, 40, 90), 2000));
-        }
-
-        static bool FrameHas(int channel, params byte[] values)
-        {
-            byte[] frame = FtdiInterop.LastFrame;
-            return frame.Length == 513 && frame.Skip(channel).Take(values.Length).SequenceEqual(values);
         }
     }
 }

@@ -11,6 +11,7 @@ using System.Windows.Forms;
 using BraleLio;
 using log4net;
 using Xunit;
+using static BraleLio.Tests.TestSupport;
 
 namespace BraleLio.Tests
 {
@@ -154,35 +155,6 @@ namespace BraleLio.Tests
         T Find<T>(string name, Control parent = null) where T : Control
         {
             return (T)(parent ?? form).Controls.Find(name, true).Single();
-        }
-
-        static object Call(object target, string method, params object[] args)
-        {
-            return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(target, args);
-        }
-
-        static T Get<T>(object target, string field)
-        {
-            return (T)target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
-        }
-
-        static bool Pump(Func<bool> done, int ms)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms)
-            {
-                Application.DoEvents();
-                if (done())
-                    return true;
-                Thread.Sleep(10);
-            }
-            return done();
-        }
-
-        static bool FrameHas(int channel, params byte[] values)
-        {
-            byte[] frame = FtdiInterop.LastFrame;
-            return frame.Length == 513 && frame.Skip(channel).Take(values.Length).SequenceEqual(values);
         }
 
         [Fact]

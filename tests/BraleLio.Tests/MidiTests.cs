@@ -8,6 +8,7 @@ using BraleLio;
 using log4net;
 using Multimedia.Midi;
 using Xunit;
+using static BraleLio.Tests.TestSupport;
 
 namespace BraleLio.Tests
 {
@@ -94,7 +95,7 @@ namespace BraleLio.Tests
             Form1 form = new Form1(log);
             form.tbiFilePath = tbi;
             form.Show();
-            Pump();
+            Pump(() => false, 200);
             lock (OutputDevice.Sent)
                 OutputDevice.Sent.Clear();
             return form;
@@ -115,26 +116,7 @@ namespace BraleLio.Tests
         static void Press(int channel, int key)
         {
             InputDevice.PressKey(channel, key);
-            Pump();
-        }
-
-        static void Pump()
-        {
-            for (int i = 0; i < 20; i++)
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-        }
-
-        static object Call(Form1 form, string method, params object[] args)
-        {
-            return typeof(Form1).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(form, args);
-        }
-
-        static Control Control(Form1 form, string name)
-        {
-            return form.Controls.Find(name, true).Single();
+            Pump(() => false, 200);
         }
 
         static ChannelMessage LastLight()
@@ -182,7 +164,7 @@ namespace BraleLio.Tests
             {
                 // Mono's ListView keeps no selection before its handle exists: show the Macros tab.
                 ((TabControl)Control(form, "gradientTab1")).SelectedIndex = 4;
-                Pump();
+                Pump(() => false, 200);
                 OpenController(form);
                 Call(form, "FireCtrlEnableFireClick", null, EventArgs.Empty);
                 Call(form, "UpdateShowButtons");
@@ -272,7 +254,7 @@ namespace BraleLio.Tests
                     }
                 };
                 ((TabControl)Control(form, "gradientTab1")).SelectedIndex = 5;   // Lockouts
-                Pump();
+                Pump(() => false, 200);
                 timer.Start();
                 ((Button)Control(form, "btnMapMidiLock")).PerformClick();
                 timer.Stop();
