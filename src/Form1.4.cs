@@ -167,6 +167,7 @@ namespace BraleLio
                 scriptFile.FDScripts.Clear();
                 scriptFile.Macros.Clear();
                 scriptFile.POSLockouts.Clear();
+                scriptFile.MODLockouts.Clear();
                 scriptFile.PresetLockouts.Clear();
                 scriptFile.RawScript.Clear();
             }
@@ -183,7 +184,8 @@ namespace BraleLio
                     string filename = System.IO.Path.GetFileName(tbiFilePath);
                     scriptFile.scriptFilePath = path;
                     scriptFile.scriptFilename = filename;
-                    scriptFile.LoadScriptFile(true);
+                    if (!scriptFile.LoadScriptFile(true))
+                        throw new System.IO.InvalidDataException(tbiFilePath);
                     uiStatus2("Script Loaded", Color.Black, Color.Green); // update the UI
                 }
                 catch // setting the new filename didn't work for some reason

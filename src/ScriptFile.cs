@@ -288,7 +288,7 @@ namespace BraleLio
             if (units.Count() == 3)
                 long.TryParse(units[i++], out hr);
             long.TryParse(units[i++], out mn);
-            double.TryParse(units[i++], out se);
+            double.TryParse(units[i++], NumberStyles.Float, CultureInfo.InvariantCulture, out se);
 
             // The fractional milliseconds are cut off, not rounded.
             ms = (long)(hr * 60 * 60 * 1000 + mn * 60 * 1000 + se * 1000);

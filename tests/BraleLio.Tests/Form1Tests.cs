@@ -203,6 +203,11 @@ namespace BraleLio.Tests
             Call(form, "btnReloadScript_Click", null, EventArgs.Empty);
             Assert.Equal(8, show.Items.Count);
             Assert.Equal("Encore", show.Items[7].SubItems[show.Columns["EVENT DESCRIPTION"].Index].Text);
+
+            // A path that does not load shows the failure and keeps none of the old script's locks.
+            form.SetScriptFilePath(tbi + ".missing");
+            Assert.Equal("Trouble loading script", Find<Label>("labelStatus2").Text);
+            Assert.Empty(Find<CheckedListBox>("listboxMODLocks").Items);
             File.Delete(tbi);
         }
 

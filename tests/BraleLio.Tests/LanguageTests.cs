@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -18,7 +20,7 @@ namespace BraleLio.Tests
             FDUtilities utils = new FDUtilities(log);
             utils.IniUpdate(FDUtilities.IniKeys.Language, "English");
             utils.IniUpdate(FDUtilities.IniKeys.FirstTimeWiz, "False");
-            using (Form1 form = new Form1(log))
+            using (Form1 form = new Form1(log) { tbiFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "form1.tbi") })
             {
                 form.Show();
                 Application.DoEvents();
@@ -28,6 +30,7 @@ namespace BraleLio.Tests
                 languages.Text = "German";
                 Assert.Equal("Einstellungen", settings.Text);
                 Assert.Equal("Bereit", form.rmGetString("STR_Ready"));
+                Assert.Equal("Front", form.Controls.Find("btnLock1", true).Single().Text);     // the script's lock label
 
                 languages.Text = "English";
                 Assert.Equal("Settings", settings.Text);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -54,6 +55,21 @@ namespace BraleLio.Tests
 
             Assert.Equal(2, sf.RawScript.Count);
             Assert.Equal(2500, sf.FDScripts["FD1"].Single().MS);
+        }
+
+        [Fact]
+        public void FireTimeParsesTheSameInAnyLanguage()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de");
+            try
+            {
+                Assert.Equal(61500, ScriptFile.GetMSfromHHMMSSMS("00:01:01.500"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
