@@ -489,7 +489,12 @@ namespace BraleLio
                 {
                     string strMod2 = text.Substring(text.LastIndexOf("\\") + 1);
                     if (!strMod2.Contains(strMod))
+                    {
                         textModule.Text = strMod2.Substring(0, strMod2.IndexOf(" :"));
+                        // The Fire button reads PyroDigital modules in hex.
+                        if (GetManualFireController() is PDFieldController)
+                            textModule.Text = String.Format("{0:X1}", int.Parse(textModule.Text));
+                    }
                 }
                 e.Cancel = true;
             }

@@ -452,9 +452,10 @@ namespace BraleLio
 
             if (timeToNext <= 1)
             {
-                // Advance first, then recompute the countdown end from the new index. That way the
-                // display counts toward the next playable cue, not the one just passed.
-                SetCountDownIndex(IncrementFiringIndex());
+                // Recompute the countdown end from the cue now due, then advance. That way the
+                // display counts toward the next playable cue after it.
+                SetCountDownIndex(showCurrFiringIndex);
+                IncrementFiringIndex();
 
                 nextFiringTime = GetCurrentFiringTime();
                 if (nextFiringTime == -1) return (-1);
@@ -741,8 +742,8 @@ namespace BraleLio
         void PlayScript()
         {
             clock.Start();
-            // The countdown starts at the first playable cue after row 0.
-            SetCountDownIndex(0);
+            // The countdown starts at the cue to fire next.
+            clock.SetEndTime(GetCurrentFiringTime());
 
             foreach (IFieldController fc in FCNames.Values)
             {

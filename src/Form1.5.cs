@@ -588,7 +588,7 @@ namespace BraleLio
         {
             if (formLoaded)
             {
-                utils.IniUpdate(FDUtilities.IniKeys.StopBits, cboStopBits.Text);
+                utils.IniUpdate(FDUtilities.IniKeys.StopBits, Convert.ToString(cboStopBits.SelectedValue));
                 ComPortSettingsChanged();
             }
         }
@@ -606,7 +606,7 @@ namespace BraleLio
         {
             if (formLoaded)
             {
-                utils.IniUpdate(FDUtilities.IniKeys.Handshake, cboHandshake.Text);
+                utils.IniUpdate(FDUtilities.IniKeys.Handshake, Convert.ToString(cboHandshake.SelectedValue));
                 ComPortSettingsChanged();
             }
         }
@@ -693,9 +693,10 @@ namespace BraleLio
             cboDataBits.Items.Add(8);
             cboDataBits.Text = utils.IniGetValue(FDUtilities.IniKeys.DataBits);
 
-            // The key is the value stored for each choice. Stop bits 1.5 is keyed 3 and 2 is keyed
-            // 2, so these keys are not in display order. The same dictionary is cleared and reused
-            // for parity and handshake, each getting its own BindingSource.
+            // The key is the value stored for each choice (the StopBits and Handshake enum value),
+            // and a stored key shows its text again. Stop bits 1.5 is keyed 3 and 2 is keyed 2, so
+            // these keys are not in display order. The same dictionary is cleared and reused for
+            // parity and handshake, each getting its own BindingSource.
             Dictionary<Int32, string> StopBits = new Dictionary<int, string>();
             StopBits.Add(0, "0");
             StopBits.Add(1, "1");
@@ -704,7 +705,7 @@ namespace BraleLio
             cboStopBits.DataSource = new BindingSource(StopBits, null);
             cboStopBits.DisplayMember = "Value";
             cboStopBits.ValueMember = "Key";
-            cboStopBits.Text = utils.IniGetValue(FDUtilities.IniKeys.StopBits);
+            cboStopBits.Text = StopBits.FirstOrDefault(p => p.Key.ToString() == utils.IniGetValue(FDUtilities.IniKeys.StopBits)).Value;
 
             StopBits.Clear();
             StopBits.Add(0, "None");
@@ -725,7 +726,7 @@ namespace BraleLio
             cboHandshake.DataSource = new BindingSource(StopBits, null);
             cboHandshake.DisplayMember = "Value";
             cboHandshake.ValueMember = "Key";
-            cboHandshake.Text = utils.IniGetValue(FDUtilities.IniKeys.Handshake);
+            cboHandshake.Text = StopBits.FirstOrDefault(p => p.Key.ToString() == utils.IniGetValue(FDUtilities.IniKeys.Handshake)).Value;
         }
 
         /// <summary>

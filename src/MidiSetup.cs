@@ -160,6 +160,13 @@ namespace BraleLio
             }
         }
 
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            if (Midi != null)
+                Midi.ChannelMessageReceivedEvent -= new EventHandler<Multimedia.Midi.ChannelMessageEventArgs>(midi_ChannelMessageReceivedEvent);
+            base.OnFormClosed(e);
+        }
+
         /// <summary>
         /// Selection waits until the form is shown so that IDs assigned through the properties
         /// after construction are used. Example: InputDeviceID = 2 selects combo index 3. An ID
@@ -234,8 +241,10 @@ namespace BraleLio
                 }
             }
 
-            // The parent may hand back a different keypad object, so Midi is read again and the
-            // saved map is reloaded from it.
+            // The parent may hand back a different keypad object, so the old one is left, Midi is
+            // read again and the saved map is reloaded from it.
+            if (Midi != null)
+                Midi.ChannelMessageReceivedEvent -= new EventHandler<Multimedia.Midi.ChannelMessageEventArgs>(midi_ChannelMessageReceivedEvent);
             myParent.InitMidiKeypad(false);
             Midi = myParent.midiKeypad;
             if(Midi != null)

@@ -278,7 +278,8 @@ namespace BraleLio
 
         /// <summary>
         /// Reloads serial settings from the ini file on every open. When a setting fails to parse,
-        /// TryParse writes 0 into that field rather than keeping the PDComms default.
+        /// TryParse writes 0 into that field rather than keeping the PDComms default; an empty or
+        /// unparsable read timeout keeps the one the port has.
         /// </summary>
         private bool InitComms()
         {
@@ -292,7 +293,9 @@ namespace BraleLio
                 return false;
 
                 int.TryParse(parentForm.utils.IniGetValue(FDUtilities.IniKeys.BaudRate), out comPort.cpBaudRate);
-                int.TryParse(parentForm.utils.IniGetValue(FDUtilities.IniKeys.ReadTimeout), out comPort.cpReadTimeout);
+                int readTimeout;
+                if (int.TryParse(parentForm.utils.IniGetValue(FDUtilities.IniKeys.ReadTimeout), out readTimeout))
+                    comPort.cpReadTimeout = readTimeout;
 
                 short.TryParse(parentForm.utils.IniGetValue(FDUtilities.IniKeys.DataBits), out comPort.cpDataBits);
 
@@ -300,8 +303,8 @@ namespace BraleLio
 
                 int helper;
                 int.TryParse(parentForm.utils.IniGetValue(FDUtilities.IniKeys.StopBits), out helper);
-                // Stop bits and handshake are stored in the ini as numbers and cast directly to
-                // the enums.
+                // Stop bits and handshake are stored in the ini as their enum numbers (the System
+                // tab saves the combo boxes' keys) and cast directly to the enums.
                 comPort.cpStopBits = (StopBits)helper;
 
                 int.TryParse(parentForm.utils.IniGetValue(FDUtilities.IniKeys.Handshake), out helper);
@@ -694,6 +697,8 @@ namespace BraleLio
                 {
                     this.LogInfo("PlayCurrentCue : Firing cue {0} @ {1} (actual clock is {2})", sdcl.CUE, sdcl.MS, clock.GetTimeMS());
                     FireCueLine(sdcl);
+                    if (sdcl.FIRED)
+                        parentForm.uiStatus3(string.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), sdcl.CUE));
                     sdcl = AdvanceToNextFiringCommand();
                     if (sdcl == null)
                         return (-1);
@@ -704,8 +709,6 @@ namespace BraleLio
                     timeToNextFiring = (timeToNextFiring < 0) ? 0 : timeToNextFiring;
                 }
             }
-            if (sdcl != null)
-                parentForm.uiStatus3(string.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), sdcl.CUE));
             return (timeToNextFiring);
         }
 

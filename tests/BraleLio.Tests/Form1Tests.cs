@@ -252,7 +252,10 @@ namespace BraleLio.Tests
             IFieldController dmx = Open(FCTypes.OpenDMX, "DMX1");
             TreeNode node = tree.Nodes.Cast<TreeNode>().Single(n => n.Text == "DMX1");
             Assert.Equal("2111 : OpenDMX USB", node.Nodes[0].Text);
+            Find<ComboBox>("comboFCTypes").SelectedValue = FCTypes.PyroDigital;
+            Find<ComboBox>("cboStopBits").Text = "1.5";
             IFieldController pd = Open(FCTypes.PyroDigital, "PD1", ProgramEnd);
+            Assert.Equal(System.IO.Ports.StopBits.OnePointFive, Get<PDComms>(pd, "comPort").ComPort.StopBits);
 
             // The port picked last is selected again by a rescan.
             ComboBox ports = Find<ComboBox>("cboComPorts");
@@ -354,6 +357,7 @@ namespace BraleLio.Tests
             Assert.Equal("Armed:Firing", status.Text);
             Assert.True(Pump(() => FrameHas(42, 12), 2000));
             Assert.True(Pump(() => status.Text == "Armed:Pause", 2000));
+            Assert.InRange((long)Call(Get<object>(form, "clock"), "CountDownToNext"), 1, 999);     // to cue 3 at 3000 ms
             Player(0x0F);
             Assert.Equal("Armed:Firing", status.Text);
             Player(0x10);

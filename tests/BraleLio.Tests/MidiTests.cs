@@ -216,6 +216,11 @@ namespace BraleLio.Tests
                 Assert.Equal("98", armKey);
                 Assert.Equal(98, LastLight().Data1);
                 Assert.Equal((int)MIDI_COLORS.YELLOW_BLINKING, LastLight().Data2);
+
+                // The closed dialog no longer answers key presses.
+                InputDevice.PressKey(0, 97);
+                Pump(() => false, 200);
+                Assert.NotEqual(97, LastLight().Data1);
                 form.Close();
             }
         }
