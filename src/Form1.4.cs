@@ -687,6 +687,7 @@ namespace BraleLio
         }
         private void beginStopping()
         {
+            UpdateShowButtons();
         }
 
         void ShowPlayClick(object sender, EventArgs e)
@@ -742,8 +743,13 @@ namespace BraleLio
         void PlayScript()
         {
             clock.Start();
-            // The countdown starts at the cue to fire next.
-            clock.SetEndTime(GetCurrentFiringTime());
+            // The countdown starts at the first cue from here that will fire, passing over
+            // locked and disabled rows.
+            int next = showCurrFiringIndex;
+            while ((listScript != null) && (next < listScript.Count) && (listScript[next].isLocked || listScript[next].isDisabled)) next++;
+            long endTime;
+            if ((listScript != null) && (next < listScript.Count) && long.TryParse(listScript[next]["MS"], out endTime))
+                clock.SetEndTime(endTime);
 
             foreach (IFieldController fc in FCNames.Values)
             {

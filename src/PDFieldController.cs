@@ -630,26 +630,26 @@ namespace BraleLio
 
         /// <summary>
         /// Hold-fire and lock are checked before anything else, so a held or locked cue is neither
-        /// sent nor marked fired. A failed write leaves FIRED false.
+        /// sent nor marked fired. A failed write leaves FIRED false. Returns whether the cue fired.
         /// </summary>
-        private void FireCueLine(BraleLioLine fdl)
+        private bool FireCueLine(BraleLioLine fdl)
         {
-            if (systemHoldFire) return;         // system is on hold
+            if (systemHoldFire) return false;   // system is on hold
 
             if (fdl.LOCKED)
             {
                 this.LogWarn("Index {0} was locked!", fdl.INDEX);
-                return;
+                return false;
             }
 
             if (parentForm.isComTestMode())
             {
                 fdl.FIRED = true;
                 firedIndexes.Add(fdl.INDEX);
-                return;
+                return true;
             }
             if (!comPort.hasValidComPort)
-                return;
+                return false;
 
             byte mod = (byte)fdl.MODULE;
             byte pin = (byte)fdl.PIN;
@@ -665,12 +665,14 @@ namespace BraleLio
 
                 fdl.FIRED = true;
                 firedIndexes.Add(fdl.INDEX);
+                return true;
             }
             catch (Exception ex)
             {
                 LogError("!EXCEPTION: FireCue {0:X2}:{1:X2} - {2}", mod, pin, ex.Message);
                 parentForm.uiStatus3(string.Format("{0} {1:X2}:{2:X2}", parentForm.rmGetString("STR_Failed"), mod, pin));
                 parentForm.uiComProblems(ex);
+                return false;
             }
         }
 
@@ -905,8 +907,8 @@ namespace BraleLio
                 if (sdclF != null)
                 {
                     this.LogInfo("FireCueThanAdvance : Firing cue {0} @ {1} (actual clock is {2})", sdclF.CUE, sdclF.MS, clock.GetTimeMS());
-                    FireCueLine(sdclF);
-                    parentForm.uiStatus3(string.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), sdclF.CUE));
+                    if (FireCueLine(sdclF))
+                        parentForm.uiStatus3(string.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), sdclF.CUE));
                     long ms = sdclF.MS;
                     clock.SyncTime(ms);
                     sdclF = AdvanceToNextFiringCommand();
@@ -947,8 +949,8 @@ namespace BraleLio
                 if (sdclF != null)
                 {
                     this.LogInfo("RefireCurrentCue : Firing cue {0} @ {1} (actual clock is {2})", sdclF.CUE, sdclF.MS, clock.GetTimeMS());
-                    FireCueLine(sdclF);
-                    parentForm.uiStatus3(string.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), sdclF.CUE));
+                    if (FireCueLine(sdclF))
+                        parentForm.uiStatus3(string.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), sdclF.CUE));
                 }
             }
             return;

@@ -150,6 +150,7 @@ namespace BraleLio.Tests
 
             fc.SetLockout(1, true);         // cue 2: module 5 pin 15
             fc.FireCueAndAdvance();
+            Assert.Equal("Fired Cue 1", Control(form, "labelStatus3").Text);
             fc.SetFirePin(5, 0);
             Assert.Equal("FIRE 85 10", NextPanelLine());
         }

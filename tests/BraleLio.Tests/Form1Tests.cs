@@ -343,6 +343,24 @@ namespace BraleLio.Tests
         }
 
         [Fact]
+        public void AutoFireCountsPastLockedCuesAndIsReadyToPlayAgainAtTheEnd()
+        {
+            OpenForm();
+            Find<RadioButton>("radioPlaybackAuto").Checked = true;
+            Open(FCTypes.OpenDMX, "<blank>");
+            Arm();
+            CheckedListBox positions = Find<CheckedListBox>("listboxPOSLocks");
+            positions.SetItemChecked(positions.Items.IndexOf("L"), true);      // cues 1 and 3
+            Pump(() => false, 700);                                            // the list refresh marks the rows
+
+            Fire();
+            Assert.InRange((long)Call(Get<object>(form, "clock"), "CountDownToNext"), 1001, 2000);     // to cue 2 at 2000 ms
+            Assert.True(Pump(() => Find<Button>("btnPlay").Enabled, 8000));
+            Assert.False(Find<Button>("btnPause").Enabled);
+            Assert.True(FrameHas(41, 0, 12, 0, 14));
+        }
+
+        [Fact]
         public void SyncModeFollowsThePlayerAndPausesWhenItsHeartbeatStops()
         {
             Ini().IniUpdate(FDUtilities.IniKeys.HeartbeatMS, "300");
