@@ -551,7 +551,7 @@ namespace BraleLio
                 new SDCColumnSize("CHECKCODE", 230, 10, false)
             };
 
-            private int FDTabLineLen = 188;
+            private int FDTabLineLen = 240;
 
             public BraleLioTabFile()
             {
@@ -625,7 +625,7 @@ namespace BraleLio
                 string line = _controllerTabData[dataIndex];
 
                 //add padding to string data
-                colData = colData.PadLeft(col.Width, ' ');
+                colData = (colData ?? "").PadLeft(col.Width, ' ');
 
                 //copy data into the controller tab data
                 line = line.Remove(col.Start, col.Width).Insert(col.Start, colData);
@@ -643,9 +643,9 @@ namespace BraleLio
                 string s;
                 if (col.isHex)
                 {
-                    // Hex fields are written as at least two uppercase digits, without padding to
-                    // the field width.
-                    s = string.Format("{0:X2}", colData);
+                    // Hex fields are written as uppercase digits, padded with zeros to the field
+                    // width.
+                    s = string.Format("{0:X" + col.Width + "}", colData);
                 }
                 else
                 {

@@ -49,6 +49,19 @@ namespace BraleLio.Tests
         }
 
         [Fact]
+        public void WritesEachCueAsOneFixedWidthLine()
+        {
+            ScriptFile sf = Load(DataDir, "show.tbi");
+            new ScriptFile.BraleLioTabFile().WriteScript(sf.FDScripts["FD2"]);
+            string[] lines = File.ReadAllLines("C00.fdl");
+            File.Delete("C00.fdl");
+
+            Assert.Equal(240, lines[1].Length);
+            Assert.Equal("0000", lines[1].Substring(8, 4));
+            Assert.Equal("FD2", lines[1].Substring(12, 16).Trim());
+        }
+
+        [Fact]
         public void RowWithoutTimeIsListedButNotSentToItsController()
         {
             ScriptFile sf = Load(DataDir, "mistake.tbi");
