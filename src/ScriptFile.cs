@@ -1052,8 +1052,8 @@ namespace BraleLio
                         {
                             int colIndex = GetColumnIndex(cols[i]);
                             // The key is the position in the file line and the value is the
-                            // ColumnData index. A header that ColumnData doesn't know gets -1.
-                            columns.Add(i, colIndex);
+                            // ColumnData index. A header that ColumnData doesn't know is left out.
+                            if (colIndex != -1) columns.Add(i, colIndex);
                         }
                     }
                     else

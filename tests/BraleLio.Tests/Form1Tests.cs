@@ -204,6 +204,14 @@ namespace BraleLio.Tests
             Assert.Equal(8, show.Items.Count);
             Assert.Equal("Encore", show.Items[7].SubItems[show.Columns["EVENT DESCRIPTION"].Index].Text);
 
+            // A column the program does not know is passed over.
+            string notes = tbi + ".notes.tbi";
+            File.WriteAllLines(notes, File.ReadAllLines(Data).Select((l, n) => n < 8 ? l + "\tNOTES" : l));
+            form.SetScriptFilePath(notes);
+            Assert.Equal("00:00:01.000", show.Items[0].SubItems[show.Columns["FIRE TIME"].Index].Text);
+            Assert.Equal("Finale", Find<ListView>("listMacros").Items[0].SubItems[1].Text);
+            File.Delete(notes);
+
             // A path that does not load shows the failure and keeps none of the old script's locks.
             form.SetScriptFilePath(tbi + ".missing");
             Assert.Equal("Trouble loading script", Find<Label>("labelStatus2").Text);
