@@ -312,6 +312,8 @@ namespace BraleLio
             // The leftover milliseconds become frames at 30 per second. 500 ms gives 30 * 500.5 /
             // 1000 = 15.015, which rounds to 15.
             int fr = (int)(System.Math.Round((Double)(30 * ms + 0.500) / 1000));
+            // A leftover of 984 ms or more rounds to frame 30, which is frame 0 of the next second.
+            if (fr == 30) return GetHHMMSSFFfromMS(((hr * 60L + mi) * 60 + se + 1) * 1000);
             return string.Format("{0:00}:{1:00}:{2:00}:{3:00}", hr, mi, se, fr);
         }
 
@@ -1066,12 +1068,14 @@ namespace BraleLio
                             // The line after the END marker holds the eight lock labels. They
                             // become the preset lockout list, and nothing after that line is read.
                             line = sr.ReadLine();
+                            // With no line after END the list stays empty.
+                            if (line == null) break;
                             cols = line.Split('\t');
                             // Only the first eight fields are taken, one for each of LOCK1 to
-                            // LOCK8.
+                            // LOCK8. A missing field keeps the lock's own name, Lock1 to Lock8.
                             for (int i = 0; i < 8; i++)
                             {
-                                string colHeader = cols[i];
+                                string colHeader = i < cols.Length ? cols[i] : "Lock" + (i + 1);
                                 if (colHeader.EndsWith("!"))
                                 {
                                     colHeader = colHeader.Substring(0, colHeader.Length - 1);
