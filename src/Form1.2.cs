@@ -79,7 +79,8 @@ namespace BraleLio
             bool allowArm;
             // Arming needs an open port, a loaded script and powered modules; if any is missing
             // the click arms nothing, though the check below can still stop the running script.
-            if (SelectedFireControlFC != null && SelectedFireControlFC.isComPortOpen() && SelectedFireControlFC.isScriptFileLoaded() && SelectedFireControlFC.isPoweredUp())
+            // An armed controller is always disarmed, even after its port closed or power was lost.
+            if (SelectedFireControlFC != null && (SelectedFireControlFC.isARMED() || (SelectedFireControlFC.isComPortOpen() && SelectedFireControlFC.isScriptFileLoaded() && SelectedFireControlFC.isPoweredUp())))
             {
                 if (!SelectedFireControlFC.isARMED())
                 {

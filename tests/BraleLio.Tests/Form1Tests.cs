@@ -332,6 +332,12 @@ namespace BraleLio.Tests
             Assert.True(form.isARMED());
             Call(form, "FireCtrlEnableFireClick", null, EventArgs.Empty);
             Assert.False(form.isARMED());
+
+            // Armed, then the port closes: Disarm still disarms.
+            Modal(dialog => EnterPIN(dialog, "2468"), () => Call(form, "FireCtrlEnableFireClick", null, EventArgs.Empty));
+            FC("DMX1").CloseComPort();
+            Call(form, "FireCtrlEnableFireClick", null, EventArgs.Empty);
+            Assert.False(form.isARMED());
         }
 
         [Fact]
