@@ -821,8 +821,8 @@ namespace BraleLio
                             else
                             {
                                 // Unlocking one key must not free a row that another active lock
-                                // still covers; TestLocks checks the remaining position and preset
-                                // locks, leaving out the value just cleared.
+                                // still covers; TestLocks checks the remaining position, module
+                                // and preset locks, leaving out the value just cleared.
                                 row.isLocked = TestLocks(row, pos);
                             }
                         }
@@ -834,10 +834,6 @@ namespace BraleLio
                             }
                             else
                             {
-                                // The module value is passed as the value to ignore, but TestLocks
-                                // compares it only with position entries and checks no module
-                                // locks, so a row covered by another active module lock is
-                                // unlocked here.
                                 row.isLocked = TestLocks(row, mod);
                             }
                         }
@@ -941,8 +937,8 @@ namespace BraleLio
         }
 
         /// <summary>
-        /// Returns true when the row is still held by a checked position other than ignoreValue, or
-        /// by any preset lock that is on and marked "X" in the row.
+        /// Returns true when the row is still held by a checked position or module other than
+        /// ignoreValue, or by any preset lock that is on and marked "X" in the row.
         /// </summary>
         private bool TestLocks(ScriptFile.SDScriptRow row, string ignoreValue)
         {
@@ -957,6 +953,15 @@ namespace BraleLio
                         ret = true;
                         break;
                     }
+                }
+            }
+            //test MOD lock
+            foreach (object onMOD in listboxMODLocks.CheckedItems)
+            {
+                if (onMOD.ToString() != ignoreValue && onMOD.ToString() == row["MODULE"])
+                {
+                    ret = true;
+                    break;
                 }
             }
             //test Button Locks

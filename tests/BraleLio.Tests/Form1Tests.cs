@@ -439,6 +439,11 @@ namespace BraleLio.Tests
 
             Assert.True(Pump(() => FrameHas(41, 0, 12, 0, 14), 2000));
             Assert.Equal(Color.LightPink, Find<ListView>("listViewScript").Items[2].BackColor);
+
+            // Cue 3 stays locked by module 43 when its position lock comes off.
+            positions.SetItemChecked(positions.Items.IndexOf("L"), true);
+            positions.SetItemChecked(positions.Items.IndexOf("L"), false);
+            Assert.Equal(Color.LightPink, Find<ListView>("listViewScript").Items[2].BackColor);
         }
     }
 }
