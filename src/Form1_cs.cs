@@ -184,9 +184,9 @@ namespace BraleLio
     e.Handled = true;
     TreeView tv = (TreeView) sender;
     TreeNode t = tv.SelectedNode;
-    string name = t.FullPath;
+    string name = t == null ? null : t.FullPath;
 
-    if (FCNames.ContainsKey(name))
+    if (name != null && FCNames.ContainsKey(name))
     {
      if (FCNames[name] != null)
      {

@@ -286,6 +286,8 @@ namespace BraleLio.Tests
             Call(form, "systemFCView_KeyDown", tree, new KeyEventArgs(Keys.Delete));
             Assert.DoesNotContain(tree.Nodes.Cast<TreeNode>(), n => n.Text == "DMX1");
             Assert.False(Get<Dictionary<string, IFieldController>>(form, "FCNames").ContainsKey("DMX1"));
+            tree.SelectedNode = null;
+            Call(form, "systemFCView_KeyDown", tree, new KeyEventArgs(Keys.Delete));
         }
 
         [Fact]
