@@ -1037,9 +1037,9 @@ namespace BraleLio
             textHeartbeatMS.Text = heartbeat;
             int heartbeat_ms = 2000;
 
-            // A heartbeat value that does not parse leaves heartbeat_ms at 0, and assigning an
-            // Interval of 0 to the timer throws.
-            int.TryParse(heartbeat, out heartbeat_ms);
+            // A heartbeat value that does not parse, or is not above 0, runs at 2000 ms, since
+            // assigning an Interval of 0 or less to the timer throws.
+            if (!int.TryParse(heartbeat, out heartbeat_ms) || heartbeat_ms <= 0) heartbeat_ms = 2000;
             sdHeartbeat = new System.Windows.Forms.Timer();
             sdHeartbeat.Tick += new System.EventHandler(SDHeartbeatElapsed);
             sdHeartbeat.Interval = heartbeat_ms;

@@ -382,9 +382,12 @@ namespace BraleLio
             scriptRefresh.Tick += new EventHandler(RefreshScriptList);
             scriptRefresh.Enabled = true;
             textRefreshRate.Text = utils.IniGetValue(FDUtilities.IniKeys.ListRefreshRate);
-            // A missing INI value defaults to 500 ms. This path does not apply the 100–5000 clamp.
+            // A missing INI value defaults to 500 ms. The value is clamped to 100–5000 ms, as the
+            // text box's own change handler does.
             if (String.IsNullOrEmpty(textRefreshRate.Text)) textRefreshRate.Text = "500";
             int.TryParse(textRefreshRate.Text, out listRefreshRate);
+            if (listRefreshRate < 100) listRefreshRate = 100;
+            if (listRefreshRate > 5000) listRefreshRate = 5000;
             scriptRefresh.Interval = listRefreshRate;
             scriptRefresh.Start();
 

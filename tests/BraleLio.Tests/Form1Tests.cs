@@ -241,6 +241,16 @@ namespace BraleLio.Tests
             Assert.Equal("Auto Fire", Find<TextBox>("textFiringMode").Text);
             Assert.True(Find<CheckBox>("checkPauseIfLooseSync").Checked && Find<CheckBox>("chkPlaySounds").Checked);
             Assert.False(Find<CheckBox>("checkAutoLoadScript").Checked);
+
+            // A refresh rate of 0 and a heartbeat that is no number, kept raw, start with 100 and 2000 ms.
+            Find<TextBox>("textRefreshRate").Text = "0";
+            Find<TextBox>("textHeartbeatMS").Text = "abc";
+            form.Close();
+            bool failed = false;
+            Modal(box => { failed = true; box.Close(); }, () => OpenForm());
+            Assert.False(failed);
+            Assert.Equal(100, Get<System.Windows.Forms.Timer>(form, "scriptRefresh").Interval);
+            Assert.Equal(2000, Get<System.Windows.Forms.Timer>(form, "sdHeartbeat").Interval);
         }
 
         [Fact]
