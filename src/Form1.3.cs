@@ -495,7 +495,8 @@ namespace BraleLio
             {
                 midi_Key key = midiKeypad.GetMidiKeyMap(channel, note);
                 // Feature numbers start at 1, while list rows start at 0, so feature 1 selects row
-                // 0.
+                // 0. A key with no macro in this script does nothing.
+                if (key == null || key.FDFeature.Feature < 1 || key.FDFeature.Feature > listMacros.Items.Count) return;
                 listMacros.Items[key.FDFeature.Feature - 1].Selected = true;
                 if (SelectedMacro() >= 0)
                 {

@@ -181,6 +181,17 @@ namespace BraleLio.Tests
             }
         }
 
+        [Fact]
+        public void MacroKeyPastTheScriptsMacrosDoesNothing()
+        {
+            using (Form1 form = OpenForm(pad => pad.MapMidiKey(0, 9, MIDI_BUTTON_GROUPS.Macro, 2)))
+            {
+                Call(form, "midiKeypad_MacroMidiKeyEvent", null, new ChannelMessageEventArgs(new ChannelMessage(ChannelCommand.NoteOn, 0, 9, 127)));
+                Assert.NotEqual(MacroStates.Play, ((ScriptFile.SDMacro)((ListView)Control(form, "listMacros")).Items[0].Tag).macroCurState);
+                form.Close();
+            }
+        }
+
         /// <summary>
         /// The Settings tab's MIDI setup button opens MidiSetup on the virtual keypad; a key
         /// pressed there is shown for the Arm feature (picked at start) and blinks yellow.
