@@ -245,8 +245,8 @@ namespace BraleLio
                 if (SelectedFireControlFC != null && SelectedFireControlFC.isComPortOpen())
                 {
                     // The indexer throws KeyNotFoundException when the script has no section for
-                    // this controller; the catch then refreshes the disabled rows and logs no
-                    // failure line.
+                    // this controller; the catch then logs the failure and refreshes the disabled
+                    // rows.
                     SelectedFireControlFC.DownloadScriptToController(scriptFile.FDScripts[SelectedFireControlFC.GetName()]);
                     UpdateSystemViewNodeInfo(SelectedFireControlFC.GetName());
                     UpdateFireControlViewNodeInfo(SelectedFireControlFC.GetName());
@@ -254,13 +254,15 @@ namespace BraleLio
                 }
                 else
                 {
-                    // Also reached when SelectedFireControlFC is null, where GetName throws; that
-                    // exception is swallowed by the catch below.
+                    // Also reached when SelectedFireControlFC is null, where GetName throws; the
+                    // catch below then logs and shows the failure.
                     uiListAddLine(String.Format("============== {0} {1} {2} ================", RM.GetString("STR_Downloading"), SelectedFireControlFC.GetName(), RM.GetString("STR_Failed")));
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error("Download failed: ", ex);
+                uiListAddLine(RM.GetString("STR_Downloading") + " " + RM.GetString("STR_Failed"));
                 RefreshShowDisabledRows();
                 RefreshMacroDisabledRows();
             }
@@ -458,10 +460,9 @@ namespace BraleLio
 
         void FireCtrlModPinDrawNode(object sender, DrawTreeNodeEventArgs e)
         {
-            // The brush and pen are never disposed, so each repaint leaves GDI objects for the
-            // finalizer.
             SolidBrush backBrush = new SolidBrush(e.Node.BackColor);
             e.Graphics.FillRectangle(backBrush, e.Bounds);
+            backBrush.Dispose();
 
             if (e.Node.IsSelected)
             {
@@ -471,6 +472,7 @@ namespace BraleLio
                 // the whole border inside the node bounds.
                 Rectangle BorderRect = new Rectangle(e.Bounds.X+width/2, e.Bounds.Y+width/2, e.Bounds.Width-width, e.Bounds.Height-width);
                 e.Graphics.DrawRectangle(BorderPen, BorderRect);
+                BorderPen.Dispose();
             }
 
             TextRenderer.DrawText(

@@ -816,7 +816,7 @@ namespace BraleLio
                     // Scrolls to five rows past the last fired cue, or to that cue itself near the
                     // end of the list, so the upcoming cues stay visible. The result is -1 when
                     // the last fired row is not shown, and then no scroll happens.
-                    int index = listViewItemIndex < listViewMacro.Items.Count - 5 ? listViewItemIndex + 5 : listViewItemIndex;     // skip ahead five rows so we can always see the next up cue
+                    int index = listViewItemIndex > -1 && listViewItemIndex < listViewMacro.Items.Count - 5 ? listViewItemIndex + 5 : listViewItemIndex;     // skip ahead five rows so we can always see the next up cue
                     if (index > -1)
                     {
                         item = listViewMacro.Items[index];

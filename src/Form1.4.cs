@@ -350,8 +350,9 @@ namespace BraleLio
                     midiKeypad.SystemMidiKeyEvent += new EventHandler<ChannelMessageEventArgs>(midiKeypad_SystemMidiKeyEvent);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error("SetupMidiDevices exception: ", ex);
                 // that didn't work, so we'll assume it's a regular keyboard
                 midiKeypad = new MidiKeyboard(_midiKeypadInputID, _midiKeypadOutputID, utils);
             }

@@ -138,6 +138,7 @@ namespace BraleLio
    // show the background highlight color box
    SolidBrush treeBrush = new SolidBrush(e.Node.BackColor);
    e.Graphics.FillRectangle(treeBrush, e.Bounds);
+   treeBrush.Dispose();
 
    //show the selection box
    if (e.Node.IsSelected)
@@ -148,6 +149,7 @@ namespace BraleLio
     // the outline; without it the border would be clipped at the node bounds.
     Rectangle rectangleBorder = new Rectangle(e.Bounds.X + penWidth/2, e.Bounds.Y + penWidth/2, e.Bounds.Width - penWidth, e.Bounds.Height - penWidth);
     e.Graphics.DrawRectangle(rectanglePen, rectangleBorder);
+    rectanglePen.Dispose();
    }
 
    // have to use TextRenderer because DrawTreeNodeEventArgs.Graphics.DrawString() doesn't work well with many fonts.
@@ -246,9 +248,9 @@ namespace BraleLio
   public string rmGetString(string rmKey)
   {
    // make sure strings are getting set on the Forms thread, not on the worker thread
+   string RMString = null;
    this.Invoke(new MethodInvoker(delegate() // anonymous delegate
    {
-    string RMString;
     try
     {
      RMString = RM.GetString(rmKey);
@@ -257,10 +259,8 @@ namespace BraleLio
     {
      RMString = "MISSING RM STR";
     }
-
-    rmString = RMString;
    }));
-   return rmString;
+   return RMString;
   }
 
   public void uiSetLabelColors(Label label, Color? fore = null, Color? back = null)
