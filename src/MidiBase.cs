@@ -433,7 +433,7 @@ namespace BraleLio
             ofd.CheckPathExists = true;
             if (ofd.ShowDialog() == DialogResult.OK)
             {
-                this.Keymap = LoadFromDisk(ofd.FileName);
+                LoadFromDisk(ofd.FileName);
                 return true;
             }
             return false;

@@ -48,6 +48,36 @@ namespace BraleLio.Tests
                 File.Delete(path);
             }
         }
+
+        /// <summary>
+        /// A layout picked in the open dialog that does not parse leaves the keypad's map as it was.
+        /// </summary>
+        [Fact]
+        public void LayoutThatFailsToLoadKeepsTheKeymap()
+        {
+            FDUtilities utils = new FDUtilities(log);
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "APC MINI.mlay"), "not a layout");
+            utils.IniUpdate(FDUtilities.IniKeys.KeymapLayoutPath, Path.Combine(dir, "APC MINI.mlay"));
+            APCMini pad = new APCMini(0, 0, utils);
+            // Open takes the suggested file, and OK closes the error box that follows.
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += delegate { Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible)?.AcceptButton?.PerformClick(); };
+            try
+            {
+                pad.MapMidiKey(0, 8, MIDI_BUTTON_GROUPS.Macro, 1);
+                timer.Start();
+                Assert.True(pad.LoadFromDisk());
+                Assert.Equal(8, pad.GetMidiKeyMap(MIDI_BUTTON_GROUPS.Macro, 1).MidiKey);
+            }
+            finally
+            {
+                timer.Dispose();
+                pad.Close();
+                Directory.Delete(dir, true);
+            }
+        }
     }
 
     /// <summary>
