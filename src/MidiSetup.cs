@@ -362,6 +362,8 @@ namespace BraleLio
             {
                 outputDeviceID = outputComboBox.SelectedIndex-1;
                 outputDeviceName = outputDeviceID >= 0 ? OutputDevice.GetDeviceCapabilities(outputDeviceID).name : "None";
+                audioDeviceID = audioComboBox.SelectedIndex-1;
+                audioDeviceName = audioDeviceID >= 0 ? OutputDevice.GetDeviceCapabilities(audioDeviceID).name : "None";
             }
 
             DialogResult = DialogResult.OK;

@@ -267,6 +267,46 @@ namespace BraleLio.Tests
         }
 
         /// <summary>
+        /// The audio device picked in MidiSetup ("None"; the window starts on device 0) is kept on
+        /// Save. The designer hides the audio list, so the test picks in it directly; the layout's
+        /// save dialog is closed unsaved.
+        /// </summary>
+        [Fact]
+        public void MidiSetupSaveKeepsThePickedAudioDevice()
+        {
+            using (Form1 form = OpenForm(pad => { }))
+            {
+                int step = 0;
+                System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+                timer.Tick += delegate
+                {
+                    Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault();
+                    if (step == 0 && dialog is MidiSetup)
+                    {
+                        ((ComboBox)Control(dialog, "audioComboBox")).SelectedIndex = 0;
+                        Button save = (Button)Control(dialog, "btnSave");
+                        dialog.BeginInvoke((MethodInvoker)save.PerformClick);
+                        step++;
+                    }
+                    else if (step == 1 && dialog != null && dialog != form && !(dialog is MidiSetup))
+                    {
+                        dialog.Close();
+                        step++;
+                    }
+                };
+                timer.Start();
+                ((Button)Control(form, "btnMidiSetup")).PerformClick();
+                timer.Stop();
+
+                Assert.Equal(2, step);
+                FDUtilities utils = new FDUtilities(log);
+                utils.LoadIniFile();
+                Assert.Equal("-1", utils.IniGetValue(FDUtilities.IniKeys.MidiAudioOutputID));
+                form.Close();
+            }
+        }
+
+        /// <summary>
         /// The lock tab's Map MIDI button opens MapMidi for the last lock clicked (lock 1 at
         /// start); a key pressed and OK moves lock 1 onto it. The layout's save dialog is closed
         /// unsaved, so the new key is checked in the keypad's map.
