@@ -60,9 +60,6 @@ namespace BraleLio
 
                     stopper = new ChannelStopper();
 
-                    // Recording starts before the handlers are attached, so a message arriving in
-                    // between is not routed.
-                    inKeypadDevice.StartRecording();
                     // Every message passes through the stopper first, then through the keymap
                     // lookup; unmapped channels or keys raise no key event but still reach
                     // ChannelMessageReceivedEvent.
@@ -107,6 +104,8 @@ namespace BraleLio
                     // Attached after the keymap handler, so subscribers see the raw message after
                     // any lock, macro or system event has already fired for it.
                     inKeypadDevice.ChannelMessageReceived += new EventHandler<ChannelMessageEventArgs>(ChannelMessageReceived);
+                    // Recording starts once both handlers are attached, so no message goes unrouted.
+                    inKeypadDevice.StartRecording();
                 }
             }
             catch (Exception ex)

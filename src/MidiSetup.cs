@@ -371,6 +371,19 @@ namespace BraleLio
 
         private void cancelButton_Click(object sender, EventArgs e)
         {
+            // Pending buttons stop blinking: a mapped one shows its feature's waiting light again,
+            // any other goes off.
+            if (Midi != null)
+            {
+                foreach (midi_Key k in temp_map)
+                {
+                    midi_Key saved = Midi.GetMidiKeyMap(k.MidiChannel, k.MidiKey);
+                    if (saved != null)
+                        Midi.SetButtonColor(saved.FDFeature.Group, saved.FDFeature.Feature, MIDI_BUTTON_STATES.WAITING);
+                    else
+                        Midi.SetButtonColor(k.MidiChannel, k.MidiKey, MIDI_COLORS.OFF);
+                }
+            }
             DialogResult = DialogResult.Cancel;
         }
 
