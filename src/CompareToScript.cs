@@ -88,11 +88,13 @@ namespace BraleLio
 								int max = 0;
 								if (myParent.SelectedFireControlFC.isHexAddressed())
 								{
-									// TryParse leaves min or max at 0 when a bound does not parse,
-									// so a bad bound silently widens the range to start at module
-									// 0.
-									int.TryParse(range[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out min);
-									int.TryParse(range[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out max);
+									// A bound that does not parse makes the range -1 to -1, which
+									// the check below rejects.
+									if (!int.TryParse(range[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out min) ||
+										!int.TryParse(range[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out max))
+									{
+										min = max = -1;
+									}
 									// Only the upper bound is clamped; a min above max gives an
 									// empty loop and no modules for that entry. Example: "A-FF" in
 									// hex is 10 to 255, clamped to 10 to 128.
@@ -103,8 +105,10 @@ namespace BraleLio
 								}
 								else
 								{
-									int.TryParse(range[0], out min);
-									int.TryParse(range[1], out max);
+									if (!int.TryParse(range[0], out min) || !int.TryParse(range[1], out max))
+									{
+										min = max = -1;
+									}
 									if (max > 256)
 									{
 										max = 256;
@@ -122,6 +126,7 @@ namespace BraleLio
 							{
 								myParent.utils.Log.Info("btnScan Clicked.  Scan Range wrong format: " + s);
 								MessageBox.Show("Something is wrong with your Scan Range.  " + s + " is not correct.  Please try again.");
+								return;
 							}
 						}
 						else
@@ -129,17 +134,23 @@ namespace BraleLio
 							int one = 0;
 							if (myParent.SelectedFireControlFC.isHexAddressed())
 							{
-								int.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out one);
+								if (!int.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out one))
+								{
+									one = -1;
+								}
 							}
 							else
 							{
-								int.TryParse(s, out one);
+								if (!int.TryParse(s, out one))
+								{
+									one = -1;
+								}
 							}
 							scanModules.Add(one.ToString(), 0);
 						}
 					}
-					// The -1 check can never trigger here, because every key was produced by
-					// int.ToString; the loop just turns the keys back into numbers.
+					// A -1 key marks an entry or range bound that did not parse; the loop turns the
+					// other keys back into numbers.
 					foreach (string s in scanModules.Keys)
 					{
 						int currentModule = -1;

@@ -64,16 +64,15 @@ namespace BraleLio {
                                 int startofrange = 0;
                                 int endofrange = 0;
                                 // Hex-addressed controllers cap the end of a range at 128, others
-                                // at 256. The start is not capped, and input that fails to parse
-                                // becomes 0.
+                                // at 256. The start is not capped, and a bound that fails to parse
+                                // makes the range -1 to -1, which the check below rejects.
                                 if (myParent.SelectedFireControlFC.isHexAddressed()) {
-                                    int.TryParse(crange[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out startofrange);
-                                    int.TryParse(crange[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out endofrange);
+                                    if (!int.TryParse(crange[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out startofrange) ||
+                                        !int.TryParse(crange[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out endofrange)) { startofrange = endofrange = -1; }
                                     if (endofrange > 128) { endofrange = 128; }
                                 }
                                 else {
-                                    int.TryParse(crange[0], out startofrange);
-                                    int.TryParse(crange[1], out endofrange);
+                                    if (!int.TryParse(crange[0], out startofrange) || !int.TryParse(crange[1], out endofrange)) { startofrange = endofrange = -1; }
                                     if (endofrange > 256) { endofrange = 256; }
                                 }
                                 // Dictionary.Add throws on a duplicate module, such as "1-4,3";
@@ -86,17 +85,18 @@ namespace BraleLio {
                             else {
                                 myParent.utils.Log.Info("btnScan Clicked.  Scan Range wrong format: " + sitem);
                                 MessageBox.Show("Something is wrong with your Scan Range.  " + sitem + " is not correct.  Please try again.");
+                                return;
                             }
                         }
                         else {
                             int nsingle;
                             if (myParent.SelectedFireControlFC.isHexAddressed()) {
-                                int.TryParse(sitem, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out nsingle);
+                                if (!int.TryParse(sitem, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out nsingle)) { nsingle = -1; }
                             }
                             else {
-                                int.TryParse(sitem, out nsingle);
+                                if (!int.TryParse(sitem, out nsingle)) { nsingle = -1; }
                             }
-                            // An item that fails to parse is added as module 0, not rejected.
+                            // An item that fails to parse is added as -1, which the check below rejects.
                             dictRanges.Add(nsingle.ToString(), 0);
                         }
                     }
@@ -104,9 +104,8 @@ namespace BraleLio {
                     foreach (string skey in dictRanges.Keys) {
                         int ikey = -1;
                         int.TryParse(skey, out ikey);
-                        // This rejects only keys that do not parse back to an int. Since every key
-                        // came from an int, a -1 key appears only when a range such as "-1" yields
-                        // it.
+                        // A -1 key marks an item or range bound that did not parse, such as the
+                        // empty start of "-1".
                         if (ikey == -1) {
                             myParent.utils.Log.Info("btnScan Clicked.  Module number not correct (Hex?): " + skey);
                             MessageBox.Show("Something is wrong with your Scan Range Values.  " + skey + " is invalid.  Please try again.");
