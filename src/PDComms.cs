@@ -23,10 +23,9 @@ namespace BraleLio
         private bool _foundValidCommPort;
 
         /// <summary>
-        /// This constructor stores settings but doesn't create the SerialPort, so Open on an
-        /// instance built this way would fail.
+        /// This constructor stores settings as well as creating the SerialPort.
         /// </summary>
-        public PDComms (string name, int baud, short bits, int stopbits, int handshake, int parity, int readtimeout)
+        public PDComms (string name, int baud, short bits, int stopbits, int handshake, int parity, int readtimeout) : this()
         {
             cpPortName = name;
             cpBaudRate = baud;
@@ -71,19 +70,19 @@ namespace BraleLio
                     return false;
             }
 
-            ComPort.PortName = this.cpPortName;
-            ComPort.BaudRate = this.cpBaudRate;
-            ComPort.DataBits = this.cpDataBits;
-            ComPort.StopBits = this.cpStopBits;
-            ComPort.Handshake = this.cpHandshake;
-            ComPort.Parity = this.cpParity;
-            ComPort.Encoding = Encoding.UTF8;
-            ComPort.ReadTimeout = this.cpReadTimeout;
-            // A fixed 1 s write timeout, so a stalled line makes a fire write throw instead of
-            // hanging the firing lock.
-            ComPort.WriteTimeout = 1000;
             try
             {
+                ComPort.PortName = this.cpPortName;
+                ComPort.BaudRate = this.cpBaudRate;
+                ComPort.DataBits = this.cpDataBits;
+                ComPort.StopBits = this.cpStopBits;
+                ComPort.Handshake = this.cpHandshake;
+                ComPort.Parity = this.cpParity;
+                ComPort.Encoding = Encoding.UTF8;
+                ComPort.ReadTimeout = this.cpReadTimeout;
+                // A fixed 1 s write timeout, so a stalled line makes a fire write throw instead of
+                // hanging the firing lock.
+                ComPort.WriteTimeout = 1000;
                 ComPort.Open();
             }
             catch (ThreadAbortException)

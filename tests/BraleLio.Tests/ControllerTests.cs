@@ -61,25 +61,32 @@ namespace BraleLio.Tests
 
         /// <summary>
         /// Picks the type, the port (the first listed when port is null) and the name on the System
-        /// tab and presses Open, which also downloads the controller's part of the script.
+        /// tab and presses Open, which also downloads the controller's part of the script; with
+        /// opens false the open must fail and leave no controller.
         /// </summary>
-        IFieldController OpenController(FCTypes type, string name, string port)
+        IFieldController OpenController(FCTypes type, string name, string port, bool opens = true)
         {
             ((ComboBox)Control(form, "comboFCTypes")).SelectedValue = type;
             Call(form, "btnScanComports_Click", null, EventArgs.Empty);
             if (port != null)
                 ((ComboBox)Control(form, "cboComPorts")).SelectedValue = port;
             ((ComboBox)Control(form, "comboFCNames")).Text = name;
+            // A failed open shows a message box: close it so the test fails instead of waiting.
+            CloseBoxes(() => Call(form, "SystemOpenPort", null, EventArgs.Empty));
+            IFieldController fc = ((Dictionary<string, IFieldController>)typeof(Form1).GetField("FCNames", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form))[name];
+            Assert.True(opens ? fc != null && fc.isComPortOpen() : fc == null, name + (opens ? " did not open" : " was kept"));
+            return fc;
+        }
+
+        /// <summary>Runs a call, closing from a timer every window it opens but keep.</summary>
+        void CloseBoxes(Action run, Form keep = null)
+        {
             using (System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 500 })
             {
-                // A failed open shows a message box: close it so the test fails instead of waiting.
-                closer.Tick += (s, e) => { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) box.Close(); };
+                closer.Tick += (s, e) => { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form && f != keep).ToList()) box.Close(); };
                 closer.Start();
-                Call(form, "SystemOpenPort", null, EventArgs.Empty);
+                run();
             }
-            IFieldController fc = ((Dictionary<string, IFieldController>)typeof(Form1).GetField("FCNames", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form))[name];
-            Assert.True(fc != null && fc.isComPortOpen(), name + " did not open");
-            return fc;
         }
 
         /// <summary>
@@ -153,6 +160,18 @@ namespace BraleLio.Tests
             Assert.Equal("Fired Cue 1", Control(form, "labelStatus3").Text);
             fc.SetFirePin(5, 0);
             Assert.Equal("FIRE 85 10", NextPanelLine());
+        }
+
+        [Fact]
+        public void PyroDigitalWithStopBitsThePortRefusesIsNotKeptAndOpensWithOne()
+        {
+            StartPanel("5:3");
+            OpenForm("pyrodigital.tbi");
+            ((ComboBox)Control(form, "comboFCTypes")).SelectedValue = FCTypes.PyroDigital;
+            ((ComboBox)Control(form, "cboStopBits")).Text = "0";
+            OpenController(FCTypes.PyroDigital, "PD1", ProgramEnd, false);
+            ((ComboBox)Control(form, "cboStopBits")).Text = "1";
+            OpenController(FCTypes.PyroDigital, "PD1", ProgramEnd);
         }
 
         [Fact]
