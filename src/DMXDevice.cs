@@ -105,7 +105,7 @@ namespace BraleLio
 		{
 			string dataPath = utils.AppDataPath + "\\dmx_devices.dmxd";
 
-			DeviceMap = LoadFromDisk(dataPath);
+			DeviceMap = LoadFromDisk(dataPath) ?? DeviceMap;
 		}
 
 		/// <summary>

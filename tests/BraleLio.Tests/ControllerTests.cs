@@ -186,6 +186,29 @@ namespace BraleLio.Tests
         }
 
         [Fact]
+        public void DMXDevicesDialogSavesATypeOverAnUnreadableDevicesFile()
+        {
+            string devices = Path.Combine(new FDUtilities(log).AppDataPath, "dmx_devices.dmxd");
+            File.WriteAllText(devices, "<not a device list");
+            try
+            {
+                CloseBoxes(() => OpenForm("opendmx.tbi"));     // the load failure is shown
+                using (dlgDMXDevices dlg = new dlgDMXDevices(form))
+                {
+                    CloseBoxes(() => { dlg.Show(); Pump(() => false, 100); }, dlg);
+                    ((ComboBox)Control(dlg, "comboDMXType")).Text = "Par3";
+                    Call(dlg, "btnSave_Click", null, EventArgs.Empty);
+                    dlg.Close();
+                }
+                Assert.Equal("Par3", FDUtilities.ReadFromXmlFile<List<dmx_devicemap>>(devices).Single().DeviceType);
+            }
+            finally
+            {
+                File.Delete(devices);
+            }
+        }
+
+        [Fact]
         public void OpenDMXCustomDeviceFromTheDialogSetsItsChannels()
         {
             OpenForm("opendmx.tbi");
