@@ -1246,8 +1246,8 @@ namespace BraleLio
         }
 
         /// <summary>
-        /// Moves to the next cue and returns it, or returns null at the last one, leaving the
-        /// cursor on that cue.
+        /// Moves to the next cue and returns it, or returns null from the last one, leaving the
+        /// cursor at Count, past the end.
         /// </summary>
         ScriptFile.BraleLioLine AdvanceToNextFiringCommand()
         {
@@ -1257,11 +1257,12 @@ namespace BraleLio
 
             lock (firingScript)
             {
-                while (currentFiringIndex < (firingScript.Count - 1))
+                while (currentFiringIndex < firingScript.Count)
                 {
                     ++currentFiringIndex;
 
-                    fdl = firingScript[currentFiringIndex];
+                    if (currentFiringIndex < firingScript.Count)
+                        fdl = firingScript[currentFiringIndex];
                     break;
                 }
             }

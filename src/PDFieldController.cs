@@ -831,12 +831,13 @@ namespace BraleLio
                 return (null);
 
             BraleLioLine sdc = null;
-            // Moves forward exactly one line. On the last line it returns null and leaves the
-            // index where it is.
-            while (currentFiringIndex < (firingScript.Count - 1))
+            // Moves forward exactly one line. From the last line it returns null and leaves the
+            // index at Count, where the script is finished.
+            while (currentFiringIndex < firingScript.Count)
             {
                 currentFiringIndex++;
-                sdc = firingScript[currentFiringIndex];
+                if (currentFiringIndex < firingScript.Count)
+                    sdc = firingScript[currentFiringIndex];
                 break;
             }
             return (sdc);

@@ -158,6 +158,9 @@ namespace BraleLio.Tests
             fc.SetLockout(1, true);         // cue 2: module 5 pin 15
             fc.FireCueAndAdvance();
             Assert.Equal("Fired Cue 1", Control(form, "labelStatus3").Text);
+            fc.FireCueAndAdvance();         // cue 3, the last: module 9 pin 1
+            Assert.Equal("FIRE 89 11", NextPanelLine());
+            fc.FireCueAndAdvance();         // past the end: nothing
             fc.SetFirePin(5, 0);
             Assert.Equal("FIRE 85 10", NextPanelLine());
         }
