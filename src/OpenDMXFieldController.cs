@@ -161,13 +161,16 @@ namespace BraleLio
                         DoScanModules();
                         scanInProgress = false;
                         // Scan and compare are one-shot states: after running once the loop
-                        // returns to the state that was current before SetState switched to them.
-                        currentState = previousState;
+                        // returns to the state that was current before SetState switched to them,
+                        // unless a new state was set meanwhile.
+                        if (currentState == OpenDMXStates.ScanModules)
+                            currentState = previousState;
                         break;
                     case OpenDMXStates.ScriptCompare:
                         DoScriptCompare();
                         scanInProgress = false;
-                        currentState = previousState;
+                        if (currentState == OpenDMXStates.ScriptCompare)
+                            currentState = previousState;
                         break;
                     case OpenDMXStates.Play:
                         // PlayCurrentCue returns milliseconds until the next cue, or -1 when the

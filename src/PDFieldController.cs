@@ -183,13 +183,15 @@ namespace BraleLio
                         DoScanModules();
                         scanInProgress = false;
                         // Returns to the state that was current when the scan was requested, which
-                        // ScanModules requires to be Waiting.
-                        currentState = previousState;
+                        // ScanModules requires to be Waiting, unless a new state was set meanwhile.
+                        if (currentState == PDStates.ScanModules)
+                            currentState = previousState;
                         break;
                     case PDStates.ScriptCompare:
                         DoScriptCompare();
                         scanInProgress = false;
-                        currentState = previousState;
+                        if (currentState == PDStates.ScriptCompare)
+                            currentState = previousState;
                         break;
                     case PDStates.Play:
                         timeToNextFiring = PlayCurrentCue();

@@ -166,6 +166,20 @@ namespace BraleLio.Tests
         }
 
         [Fact]
+        public void PyroDigitalPlayAskedDuringAScanPlaysWhenTheScanEnds()
+        {
+            StartPanel("5:3");
+            OpenForm("pyrodigital.tbi");
+            IFieldController fc = OpenController(FCTypes.PyroDigital, "PD1", ProgramEnd);
+
+            fc.ScanModules(new List<int> { 1, 2, 3, 4 });      // silent modules, 300 ms each
+            Pump(() => false, 100);
+            fc.PlayScript();
+            Assert.Equal("FIRE 85 13", NextPanelLine());        // cue 1 at 1000 ms
+            Assert.True(Pump(() => Control(form, "labelStatus3").Text == "Fired Cue 1", 2000));
+        }
+
+        [Fact]
         public void PyroDigitalWithStopBitsThePortRefusesIsNotKeptAndOpensWithOne()
         {
             StartPanel("5:3");
