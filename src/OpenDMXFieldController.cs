@@ -665,8 +665,8 @@ namespace BraleLio
 
                 comPort.Send(mod, value);
 
-                // With a duration, a colour of -1 means "leave unchanged"; the no-duration branch
-                // below sends all three unconditionally.
+                // A colour of -1 means "leave unchanged", here and in the no-duration branch
+                // below.
                 if (red != -1)
                 { comPort.Send((UInt16)(mod + 1), (UInt16)red); }
                 if (green != -1)
@@ -694,9 +694,12 @@ namespace BraleLio
                 LogDebug("CRGBLight : Sending command: {0} @ {1} {2} {3} {4}", mod, value, red, green, blue);
 
                 comPort.Send(mod, value);
-                comPort.Send((UInt16)(mod + 1), (UInt16)red);
-                comPort.Send((UInt16)(mod + 2), (UInt16)green);
-                comPort.Send((UInt16)(mod + 3), (UInt16)blue);
+                if (red != -1)
+                { comPort.Send((UInt16)(mod + 1), (UInt16)red); }
+                if (green != -1)
+                { comPort.Send((UInt16)(mod + 2), (UInt16)green); }
+                if (blue != -1)
+                { comPort.Send((UInt16)(mod + 3), (UInt16)blue); }
                 if (value > 0)
                 {
                     end = System.DateTime.MaxValue;

@@ -200,6 +200,9 @@ namespace BraleLio.Tests
             fc.FireCueAndAdvance();         // CRGBLight at 10: level 255, colour FF8000, 500 ms
             Assert.True(Pump(() => FrameHas(10, 255, 255, 128, 0), 2000));
             Assert.True(Pump(() => FrameHas(10, 0, 255, 128, 0), 3000));
+            fc.FireCueAndAdvance();         // cue 2: Par3, a custom type
+            fc.FireCueAndAdvance();         // cue 3: CRGBLight at 10, level 200, no colour, no duration
+            Assert.True(Pump(() => FrameHas(10, 200, 255, 128, 0), 2000));
         }
 
         [Fact]
