@@ -105,8 +105,9 @@ namespace BraleLio
         /// </summary>
         public void DoWorkDMX(Object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (_ComPort != null && _foundValidCommPort)
-                _ComPort.RunOnePass();
+            OpenDMX port = _ComPort;    // read once, as Close() may clear it from another thread
+            if (port != null && _foundValidCommPort)
+                port.RunOnePass();
         }
 
         // Wrap event invocations inside a protected method

@@ -141,6 +141,10 @@ namespace BraleLio
 
             BackgroundWorker worker = (BackgroundWorker)sender;
 
+            // Set by the catch below so the next pass can treat every device as expired; it is
+            // declared outside the loop so that it lasts into that next pass.
+            bool retryDurations = false;
+
             // Each pass runs the current state's action, then services pending durations, then
             // sleeps until the sooner of the next cue or the next duration deadline. Any SetState
             // or waitHandle.Set() wakes it early so new work is picked up without waiting out the
@@ -198,10 +202,6 @@ namespace BraleLio
                     default:
                         break;
                 }
-
-                // Set by the catch below so the next pass can treat every device as expired; it is
-                // declared inside the loop and reset at the top of each pass.
-                bool retryDurations = false;
 
                 if (deviceDurations.HasDevices())
                 {
@@ -470,7 +470,7 @@ namespace BraleLio
             if (parentForm.isComTestMode())
             {
                 fdl.FIRED = true;
-                firedIndexes.Add((int)fdl.INDEX);
+                lock (firedIndexes) firedIndexes.Add((int)fdl.INDEX);
                 return;
             }
 
@@ -561,7 +561,7 @@ namespace BraleLio
                     }
 
                     fdl.FIRED = true;
-                    firedIndexes.Add((int)fdl.INDEX);
+                    lock (firedIndexes) firedIndexes.Add((int)fdl.INDEX);
                 }
                 else
                 {
@@ -587,7 +587,7 @@ namespace BraleLio
                     if (CustomDMXDevice(type, args))
                     {
                         fdl.FIRED = true;
-                        firedIndexes.Add((int)fdl.INDEX);
+                        lock (firedIndexes) firedIndexes.Add((int)fdl.INDEX);
                     }
                 }
             }
@@ -1668,17 +1668,17 @@ namespace BraleLio
 
         /// <summary>
         /// Hands over the indexes fired since the last call and empties the list. The array is
-        /// sized before the lock, so an add in between makes CopyTo throw and the method returns
-        /// null.
+        /// sized under the same lock as the adds, so none is lost between the copy and the clear.
         /// </summary>
         public int[] GetFiredIndexes()
         {
-            int[] indexes = new int[firedIndexes.Count];
+            int[] indexes;
 
             try
             {
                 lock (firedIndexes)
                 {
+                    indexes = new int[firedIndexes.Count];
                     firedIndexes.CopyTo(indexes);
                     firedIndexes.Clear();
                 }

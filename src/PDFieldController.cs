@@ -647,7 +647,7 @@ namespace BraleLio
             if (parentForm.isComTestMode())
             {
                 fdl.FIRED = true;
-                firedIndexes.Add(fdl.INDEX);
+                lock (firedIndexes) firedIndexes.Add(fdl.INDEX);
                 return true;
             }
             if (!comPort.hasValidComPort)
@@ -666,7 +666,7 @@ namespace BraleLio
                 }
 
                 fdl.FIRED = true;
-                firedIndexes.Add(fdl.INDEX);
+                lock (firedIndexes) firedIndexes.Add(fdl.INDEX);
                 return true;
             }
             catch (Exception ex)
@@ -720,11 +720,11 @@ namespace BraleLio
         {
             try
             {
-                // The array is sized before the lock is taken. If another thread adds an index in
-                // between, CopyTo throws and the caller gets null.
-                int[] indexes = new int[firedIndexes.Count];
+                // The array is sized under the same lock as the adds, so none is lost between the
+                // copy and the clear.
                 lock (firedIndexes)
                 {
+                    int[] indexes = new int[firedIndexes.Count];
                     firedIndexes.CopyTo(indexes);
                     firedIndexes.Clear();
                     return (indexes);
