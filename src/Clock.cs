@@ -14,7 +14,7 @@ namespace BraleLio
         private DateTime startTime;
         private DateTime endTime;
         /// <summary>
-        /// Kept in milliseconds so SyncTime can rebuild endTime against the new startTime.
+        /// Kept in milliseconds so SyncTime and Stop can rebuild endTime against the new startTime.
         /// </summary>
         private long msEndTime;
 
@@ -40,6 +40,7 @@ namespace BraleLio
         {
             stopWatch.Reset();
             syncTime = startTime = DateTime.UtcNow;
+            SetEndTime(msEndTime);
         }
 
         public void Pause()

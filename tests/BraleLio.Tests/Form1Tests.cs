@@ -381,6 +381,11 @@ namespace BraleLio.Tests
 
             Fire();
             Assert.InRange((long)Call(Get<object>(form, "clock"), "CountDownToNext"), 1001, 2000);     // to cue 2 at 2000 ms
+            Pump(() => false, 300);
+            Call(form, "ShowStopClick", null, EventArgs.Empty);
+            Assert.Equal(2000L, (long)Call(Get<object>(form, "clock"), "CountDownToNext"));         // the clock is back at 0
+            Arm();
+            Fire();
             Assert.True(Pump(() => Find<Button>("btnPlay").Enabled, 8000));
             Assert.False(Find<Button>("btnPause").Enabled);
             Assert.True(FrameHas(41, 0, 12, 0, 14));
