@@ -118,9 +118,9 @@ namespace BraleLio
             BackgroundWorker worker = (BackgroundWorker)sender;
             Log.Info("BGWTest is ready to begin");
 
-            // The loop runs until a Cancel state or a CancelAsync request; CancelAsync alone is
-            // only seen after the current wait ends, so a Play wait can delay shutdown by up to
-            // one cue gap.
+            // The loop runs until a Cancel state or a CancelAsync request; CloseWorkThread also
+            // signals the handle, so the request is seen without waiting for the current wait to
+            // end.
             while (currentState != BGWStates.Cancel && !worker.CancellationPending)
             {
                 switch (currentState)
@@ -143,8 +143,8 @@ namespace BraleLio
                         break;
 
                     default:
-                        // Any state other than Play parks the worker until SetState or
-                        // DownloadScriptToController signals the handle.
+                        // Any state other than Play parks the worker until SetState,
+                        // DownloadScriptToController or CloseWorkThread signals the handle.
                         waitHandle.WaitOne(-1);
                         break;
                 }
@@ -164,6 +164,7 @@ namespace BraleLio
         public void CloseWorkThread()
         {
             bgWorkerThread.CancelAsync();
+            waitHandle.Set();
         }
 
         public void OpenDMXComms_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -460,14 +461,14 @@ namespace BraleLio
         public void PauseScript()
         {
             Log.Info("BGWTest PauseScript.");
-            clock.Start();
+            clock.Pause();
             SetState(BGWStates.Pause);
         }
 
         public void StopScript()
         {
             Log.Info("BGWTest StopScript.");
-            clock.Start();
+            clock.Stop();
             SetState(BGWStates.Stop);
         }
 

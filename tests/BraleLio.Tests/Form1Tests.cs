@@ -389,6 +389,15 @@ namespace BraleLio.Tests
             Assert.True(Pump(() => Find<Button>("btnPlay").Enabled, 8000));
             Assert.False(Find<Button>("btnPause").Enabled);
             Assert.True(FrameHas(41, 0, 12, 0, 14));
+
+            // The test controller's clock stands still while it is paused.
+            IFieldController test = (IFieldController)Activator.CreateInstance(typeof(Form1).Assembly.GetType("BraleLio.BGWTestFieldController"), form, log);
+            test.PlayScript();
+            test.PauseScript();
+            long paused = test.GetClockMS();
+            Pump(() => false, 300);
+            Assert.Equal(paused, test.GetClockMS());
+            test.CloseWorkThread();
         }
 
         [Fact]
