@@ -155,7 +155,7 @@ namespace BraleLio
         /// <summary>
         /// Reads count bytes into buffer at offset; SerialPort.Read may return fewer at a time.
         /// </summary>
-        private void ReadFully(byte[] buffer, int offset, int count)
+        public void ReadFully(byte[] buffer, int offset, int count)
         {
             while (count > 0)
             {

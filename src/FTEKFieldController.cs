@@ -124,6 +124,7 @@ namespace BraleLio
             SetState(FTEKStates.Cancel);
 
             bgWorkerThread.CancelAsync();
+            _MasterHeartbeat.Dispose();
         }
 
         public Boolean doesSupportScanModules()
@@ -230,7 +231,8 @@ namespace BraleLio
                         // message being at least 11 bytes long.
                         Log.DebugFormat("Sending FireTEK Start message for time {0} - {1} {2} {3} {4} {5} {6} {7} {8} {9} {10} {11}", clock.GetTimeMS(), data[0], data[1], data[2], data[3], data[4], data[5], data[6], data[7], data[8], data[9], data[10]);
                         comPort.Send(data);
-                        currentState = FTEKStates.Playing;
+                        if (currentState == FTEKStates.Play)
+                            currentState = FTEKStates.Playing;
                         break;
 
                     case FTEKStates.Playing:
@@ -265,7 +267,7 @@ namespace BraleLio
                         // Stop always sends the stop message and then a disarm, whether or not the
                         // script finished by itself.
                         comPort.Send(comPort.CreateStopMsg());
-                        SendArmToController(false);
+                        SetArmed(false);
                         currentState = FTEKStates.Waiting;
                         break;
 
@@ -527,13 +529,13 @@ namespace BraleLio
             }
 
             // We are good
-            if (fieldMaster.IsArmed == true)
+            if (device.IsArmed == true)
             {
-                fieldMaster.SystemState = (int)FTEKSystemStates.Armed;
+                device.SystemState = (int)FTEKSystemStates.Armed;
             }
             else
             {
-                fieldMaster.SystemState = (int)FTEKSystemStates.Interrogation;
+                device.SystemState = (int)FTEKSystemStates.Interrogation;
             }
 
             return true;
@@ -573,8 +575,7 @@ namespace BraleLio
 
         /// <summary>
         /// Returns false on a failure confirmation, a timeout or an exception, and otherwise
-        /// returns the requested state. With no usable port nothing is sent and the requested state
-        /// is returned as is.
+        /// returns true. With no usable port nothing is sent and true is returned.
         /// </summary>
         private Boolean SendArmToController(Boolean enable)
         {
@@ -636,7 +637,7 @@ namespace BraleLio
                 }
             }
 
-            return enable;
+            return true;
         }
 
         // For shorting matrix interrogation, return a char that represents an individual mod pin
@@ -790,7 +791,7 @@ namespace BraleLio
                     if (status[3] == (int)FTEKRxMsg.Nack)
                     {
                         // Report Error, Try and exit interrogation
-                        comPort.ComPort.Read(status, 4, 3);
+                        comPort.ReadFully(status, 4, 3);
                         byte errA = status[4];
                         byte errB = status[5];
                         ReportError("Interrogating FireTEK Devices", errA, errB);
@@ -799,7 +800,7 @@ namespace BraleLio
                     else if (status[3] == (int)FTEKRxMsg.Status)
                     {
                         // Read more of header/packet
-                        comPort.ComPort.Read(status, 4, 6);
+                        comPort.ReadFully(status, 4, 6);
 
                         // We are looking at a device status packet
                         FTEKDeviceStatus device = new FTEKDeviceStatus();
@@ -813,7 +814,7 @@ namespace BraleLio
                     else if (status[3] == (int)FTEKRxMsg.MatrixShortA)
                     {
                         // Read the rest of the packet 
-                        comPort.ComPort.Read(status, 4, 25);
+                        comPort.ReadFully(status, 4, 25);
 
                         string MatrixStringA = "";
                         byte channelA;
@@ -912,7 +913,7 @@ namespace BraleLio
                     else if (status[3] == (int)FTEKRxMsg.MatrixShortB)
                     {
                         // Read the rest of the packet and expect a end of msg
-                        comPort.ComPort.Read(status, 4, 13);
+                        comPort.ReadFully(status, 4, 13);
 
                         string MatrixStringB = "";
                         byte channelA;
@@ -995,7 +996,7 @@ namespace BraleLio
                     else if (status[3] == (int)FTEKRxMsg.InterrogationMode)
                     {
                         // Read the the end of msg
-                        comPort.ComPort.Read(status, 4, 1);
+                        comPort.ReadFully(status, 4, 1);
 
                         // We are actually done here!
                         inInterrogation = false;
@@ -1051,7 +1052,7 @@ namespace BraleLio
                 // same time cannot change the list during the pass.
                 ModulesAndPins.InitCompare();
 
-                for (int i = 0; i < firingScript.Count; i++)
+                for (int i = 0; firingScript != null && i < firingScript.Count; i++)
                 {
                     parentForm.uiSetProgressBarIncrement(1);
 
@@ -1118,6 +1119,8 @@ namespace BraleLio
                         if (status[0] == comPort.ConfirmFailed)
                         {
                             Log.Warn("Manual Fire FAILED from Controller.");
+                            parentForm.uiStatus3(String.Format("{0} {1:X2}:{2:X2}", parentForm.rmGetString("STR_Failed"), mod, pin));
+                            return;
                         }
                     }
                     catch (ThreadAbortException)
@@ -1129,6 +1132,8 @@ namespace BraleLio
                     catch (TimeoutException)
                     {
                         Log.Warn("FIRE PIN timed out!");
+                        parentForm.uiStatus3(String.Format("{0} {1:X2}:{2:X2}", parentForm.rmGetString("STR_Failed"), mod, pin));
+                        return;
                     }
                 }
 
@@ -1144,16 +1149,17 @@ namespace BraleLio
 
         /// <summary>
         /// Fires one script line. Hold fire and a line's lockout skip it without any message.
+        /// Returns whether the cue fired.
         /// </summary>
-        private void FireCue(ScriptFile.BraleLioLine fdl)
+        private Boolean FireCue(ScriptFile.BraleLioLine fdl)
         {
             if (comPort.hasValidComPort == false)
             {   // Not equiped
-                return;
+                return false;
             }
 
-            if (systemHoldFire == true) return;
-            if (fdl.LOCKED == true) return;
+            if (systemHoldFire == true) return false;
+            if (fdl.LOCKED == true) return false;
 
             byte[] data;
             byte[] status = new byte[10];
@@ -1167,19 +1173,27 @@ namespace BraleLio
                 {
                     data = comPort.CreateManualActivationMsg(fieldMaster.ControllerAddr, mod, pin);
                     comPort.Send(data);
-                    // FIRED is set once a reply byte arrives, whatever that byte says.
+                    // FIRED is set once a reply byte arrives that is not a failure confirmation.
                     comPort.ComPort.Read(status, 0, 1);
+                }
+
+                if (status[0] == comPort.ConfirmFailed)
+                {
+                    parentForm.uiStatus3(String.Format("{0} {1:X2}:{2:X2}", parentForm.rmGetString("STR_Failed"), mod, pin));
+                    return false;
                 }
 
                 // Status workspace variables
                 fdl.FIRED = true;
                 parentForm.uiStatus3(String.Format("{0} {1:X2}:{2:X2}", parentForm.rmGetString("STR_Fired"), mod, pin));
+                return true;
             }
             catch (Exception ex)
             {
                 Log.ErrorFormat("!EXCEPTION: FireCue {0:X2}:{1:X2} - {2}", mod, pin, ex.Message);
                 parentForm.uiStatus3(String.Format("{0} {1:X2}:{2:X2}", parentForm.rmGetString("STR_Failed"), mod, pin));
                 parentForm.uiComProblems(ex);
+                return false;
             }
         }
 
@@ -1214,8 +1228,8 @@ namespace BraleLio
                 // Make sure we don't wait negative time (which means fire in the past)
                 if (firingTimeMS <= 1)
                 {
-                    FireCue(nextCommand);
-                    parentForm.uiStatus3(String.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), nextCommand.CUE));
+                    if (FireCue(nextCommand))
+                        parentForm.uiStatus3(String.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), nextCommand.CUE));
 
                     nextCommand = AdvanceToNextFiringCommand();
                     
@@ -1357,14 +1371,14 @@ namespace BraleLio
         // Functions to download a script
         public void DownloadScriptToController(List<ScriptFile.BraleLioLine> theScript)
         {
-            // Make a copy of this list since the source could be edited during the download process
-            firingScript = new List<ScriptFile.BraleLioLine>(theScript);
-            // The firing index is clamped so it never points past the end of a shorter script.
-            if (currentFiringIndex > firingScript.Count)
-                currentFiringIndex = firingScript.Count;
-
             lock (firingScriptLock)
             {
+                // Make a copy of this list since the source could be edited during the download process
+                firingScript = new List<ScriptFile.BraleLioLine>(theScript);
+                // The firing index is clamped so it never points past the end of a shorter script.
+                if (currentFiringIndex > firingScript.Count)
+                    currentFiringIndex = firingScript.Count;
+
                 // A download only happens with an open port and the system disarmed. Otherwise
                 // only the local copy changes.
                 if (comPort.hasValidComPort == true && isARMED() == false)
@@ -1524,7 +1538,7 @@ namespace BraleLio
 
         /// <summary>
         /// Moves forward to the next line that is not locked and returns it. When none is left, it
-        /// returns null and the index stays on the last line checked.
+        /// returns null and the index moves past the end, so the last cue is not fired again.
         /// </summary>
         private ScriptFile.BraleLioLine AdvanceToNextFiringCommand()
         {
@@ -1541,6 +1555,8 @@ namespace BraleLio
                     break;
                 }
             }
+            if (ret == null)
+                currentFiringIndex = firingScript.Count;
 
             return ret;
         }
@@ -1604,8 +1620,8 @@ namespace BraleLio
                 // hand. Any other line leaves the index unchanged.
                 if (nextCommand != null && nextCommand.CONTROLLER == myName)
                 {
-                    FireCue(nextCommand);
-                    parentForm.uiStatus3(String.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), nextCommand.CUE));
+                    if (FireCue(nextCommand))
+                        parentForm.uiStatus3(String.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), nextCommand.CUE));
                     
                     // Adjust the clock to the fired cue's time
                     clock.SyncTime(nextCommand.MS);
@@ -1632,8 +1648,8 @@ namespace BraleLio
                 // Only the previous line is refired. The index and the clock are not moved.
                 if (prevCommand != null && prevCommand.CONTROLLER == myName)
                 {
-                    FireCue(prevCommand);
-                    parentForm.uiStatus3(String.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), prevCommand.CUE));
+                    if (FireCue(prevCommand))
+                        parentForm.uiStatus3(String.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), prevCommand.CUE));
                 }
             }
         }
@@ -1736,15 +1752,15 @@ namespace BraleLio
         }
 
         /// <summary>
-        /// systemARMED is cleared first, so it only ends up true when SendArmToController returns
-        /// true.
+        /// systemARMED is cleared first, so it only ends up true when arming and
+        /// SendArmToController returns true.
         /// </summary>
         public void SetArmed(bool armed)
         {
             systemARMED = false;
             if(SendArmToController(armed))
             {
-                systemARMED = true;
+                systemARMED = armed;
                 return;
             }
 
@@ -1842,6 +1858,9 @@ namespace BraleLio
         /// </summary>
         public void ClearLockouts()
         {
+            if (firingScript == null)
+                return;
+
             foreach (ScriptFile.BraleLioLine scriptLine in firingScript)
             {
                 scriptLine.LOCKED = false;

@@ -470,6 +470,11 @@ namespace BraleLio.Tests
             positions.SetItemChecked(positions.Items.IndexOf("L"), true);
             positions.SetItemChecked(positions.Items.IndexOf("L"), false);
             Assert.Equal(Color.LightPink, Find<ListView>("listViewScript").Items[2].BackColor);
+
+            // A FireTEK controller's lockouts clear before any script reached it.
+            FTEKFieldController ftek = new FTEKFieldController(form, log);
+            ftek.ClearLockouts();
+            ftek.CloseWorkThread();
         }
     }
 }
