@@ -398,6 +398,7 @@ namespace BraleLio.Tests
             Pump(() => false, 300);
             Assert.Equal(paused, test.GetClockMS());
             test.CloseWorkThread();
+            Pump(() => !Get<System.ComponentModel.BackgroundWorker>(test, "bgWorkerThread").IsBusy, 5000);   // its worker ends while the window is open
         }
 
         [Fact]
