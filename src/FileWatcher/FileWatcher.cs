@@ -34,7 +34,7 @@ namespace FileWatcher
 	/// <summary>
 	/// Represents the method that will handle availability events.
 	/// </summary>
-	public delegate void PathAvailabilityHandler(object sender, PathAvailablitiyEventArgs e);
+	public delegate void PathAvailabilityHandler(object sender, PathAvailabilityEventArgs e);
 
 	/// <summary>
 	/// Represents the method that will handle everything except availability events.

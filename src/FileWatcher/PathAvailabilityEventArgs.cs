@@ -5,12 +5,12 @@ namespace FileWatcher
     /// <summary>
     /// Event data telling handlers whether the path is currently available.
     /// </summary>
-    public class PathAvailablitiyEventArgs : EventArgs
+    public class PathAvailabilityEventArgs : EventArgs
     {
         private bool _available;
 
         public bool PathIsAvailable { get { return _available; } set { _available = value; } }
-        public PathAvailablitiyEventArgs(bool available): base() 
+        public PathAvailabilityEventArgs(bool available): base() 
         {
             PathIsAvailable = available;
         }
