@@ -1033,7 +1033,7 @@ namespace BraleLio
             string line;
             bool first_row = true;
 
-            int fileVersion = 0;
+            int rowIndex = 0;
 
             try
             {
@@ -1090,10 +1090,10 @@ namespace BraleLio
 
                         SDScriptRow row = new SDScriptRow();
                         row.Cells = new List<SDScriptCell>();
-                        row.Index = fileVersion; //scriptRow.Index is just a reference to the index of the row from the file.
+                        row.Index = rowIndex; //scriptRow.Index is just a reference to the index of the row from the file.
                         // The INDEX cell gets the running row counter from this loop, starting at
                         // 0 for the first data row, and not a value read from the file.
-                        row.Cells.Add(new SDScriptCell(GetColumnIndex("INDEX"), fileVersion.ToString())); //scriptRow.Cells[indexinto Cells].Data is actually populated from the file.
+                        row.Cells.Add(new SDScriptCell(GetColumnIndex("INDEX"), rowIndex.ToString())); //scriptRow.Cells[indexinto Cells].Data is actually populated from the file.
                         
                         // The first four cells (INDEX, FIRED, LOCKED, FIRE TIME) are built here.
                         // The file's columns follow them in column-index order. The row indexer
@@ -1131,17 +1131,17 @@ namespace BraleLio
                             row["FIRE TIME"] = fireTime;
                         }
 
-                        /* Convert CGHZ to MS */
+                        /* Convert DUR to MS */
                         string colDUR = row["DUR"];
                         if (!String.IsNullOrEmpty(colDUR))
                         {
-                            Int32 cghzVal = 0;
-                            Int32.TryParse(colDUR, out cghzVal);
+                            Int32 durVal = 0;
+                            Int32.TryParse(colDUR, out durVal);
                             // DUR arrives as seconds times 100 plus frames at 30 per second, so
                             // 1215 means 12 s and 15 frames: 12 * 1000 + 15 * 1000 / 30 = 12500
                             // ms. From here on the DUR cell holds milliseconds, and ParseFileToFD
                             // reads it as milliseconds.
-                            Int64 newval = (Int64)(cghzVal / 100) * 1000 + (Int64)((cghzVal % 100) * 1000 / 30);
+                            Int64 newval = (Int64)(durVal / 100) * 1000 + (Int64)((durVal % 100) * 1000 / 30);
                             row["DUR"] = newval.ToString();
                         }
 
@@ -1190,7 +1190,7 @@ namespace BraleLio
                         #endregion
  
                         scriptData.Add(row);
-                        ++fileVersion;
+                        ++rowIndex;
                     }
                 };
 
