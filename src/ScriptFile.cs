@@ -1251,8 +1251,8 @@ namespace BraleLio
                     string tempPFT = null;
                     bool hasAddr = false;
                     bool hasModule = false;
-                    ushort modputval = 0;
-                    byte pinputval = 0;
+                    ushort addrModule = 0;
+                    byte addrPin = 0;
 
                     line.PresetLocks = 0;
 
@@ -1369,9 +1369,9 @@ namespace BraleLio
                             {
                                 hasAddr = true;
                                 /* Need to break this into type:addr. */
-                                UInt16.TryParse(colData.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out modputval);
-                                Byte.TryParse(colData.Substring(2, 1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out pinputval);
-                                line.ADDR = (Int16)((modputval << 8) + pinputval);
+                                UInt16.TryParse(colData.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out addrModule);
+                                Byte.TryParse(colData.Substring(2, 1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out addrPin);
+                                line.ADDR = (Int16)((addrModule << 8) + addrPin);
                             }
                         }
                         else if ("TYPE" == GetColumnName(cell.Index))
@@ -1518,8 +1518,8 @@ namespace BraleLio
                         /* Assign MODULE/PIN from the address when none was given */
                         if (hasAddr == true && hasModule == false)
                         {
-                            line.MODULE = modputval;
-                            line.PIN = pinputval;
+                            line.MODULE = addrModule;
+                            line.PIN = addrPin;
                         }
                     }
 
