@@ -243,8 +243,8 @@ namespace BraleLio
         /// </summary>
         public static void SetOrderOfColumns()
         {
-            ColumnCompare compcolss = new ColumnCompare();
-            ColumnData.Sort(compcolss);
+            ColumnCompare comparer = new ColumnCompare();
+            ColumnData.Sort(comparer);
         }
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace BraleLio
             ms -= se * 1000;
             // The leftover milliseconds become frames at 30 per second. 500 ms gives 30 * 500.5 /
             // 1000 = 15.015, which rounds to 15.
-            int fr = (int)(System.Math.Round((Double)(30 * ms + 0.500) / 1000));
+            int fr = (int)(System.Math.Round((30 * ms + 0.500) / 1000));
             // A leftover of 984 ms or more rounds to frame 30, which is frame 0 of the next second.
             if (fr == 30) return GetHHMMSSFFfromMS(((hr * 60L + mi) * 60 + se + 1) * 1000);
             return string.Format("{0:00}:{1:00}:{2:00}:{3:00}", hr, mi, se, fr);
@@ -1427,7 +1427,6 @@ namespace BraleLio
                         {
                             Int64 time = 0;
                             Int32 macNum = 0;
-                            Int32 test;
                             // An empty or non-numeric MACRO cell gives 0, which means the row
                             // belongs to no macro.
                             if (String.IsNullOrEmpty(colData)) macNum = 0;
@@ -1441,11 +1440,10 @@ namespace BraleLio
                                 // index in the script.
                                 if (!macroNums.Contains(macNum))
                                 {
-                                    test = row.Index;
                                     macroNums.Add(macNum);
                                     string evDesc = row["EVENT DESCRIPTION"];
                                     if (evDesc.Length > 20) evDesc = evDesc.Substring(0, 20);
-                                    macroList.Add(new SDMacro(test, macNum, evDesc, time, Int64.MaxValue, 0));
+                                    macroList.Add(new SDMacro(row.Index, macNum, evDesc, time, Int64.MaxValue, 0));
                                 }
                                 SDMacro macInfo = GetMacroByNumber(macroList, macNum);
                                 // Every row with the macro number moves the end time to its own MS
