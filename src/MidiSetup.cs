@@ -87,7 +87,7 @@ namespace BraleLio
         /// </summary>
         private void LoadSavedMap()
         {
-            midi_Key key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, 0);
+            midi_Key key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, (int)MIDI_CONSTANTS.system_key.ENABLE);
             if(key!= null)
             {
                 textEnableChannel.Text = key.MidiChannel.ToString();
@@ -99,7 +99,7 @@ namespace BraleLio
                 textEnableKey.Text = "";
             }
 
-            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, 1);
+            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, (int)MIDI_CONSTANTS.system_key.PLAY);
             if (key != null)
             {
                 textPlayChannel.Text = key.MidiChannel.ToString();
@@ -111,7 +111,7 @@ namespace BraleLio
                 textPlayKey.Text = "";
             }
 
-            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, 2);
+            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, (int)MIDI_CONSTANTS.system_key.PAUSE);
             if (key != null)
             {
                 textPauseChannel.Text = key.MidiChannel.ToString();
@@ -123,7 +123,7 @@ namespace BraleLio
                 textPauseKey.Text = "";
             }
 
-            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, 3);
+            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, (int)MIDI_CONSTANTS.system_key.STOP);
             if (key != null)
             {
                 textStopChannel.Text = key.MidiChannel.ToString();
@@ -135,7 +135,7 @@ namespace BraleLio
                 textStopKey.Text = "";
             }
             
-            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, 4);
+            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, (int)MIDI_CONSTANTS.system_key.CTRL);
             if (key != null)
             {
                 textArmChannel.Text = key.MidiChannel.ToString();
@@ -147,7 +147,7 @@ namespace BraleLio
                 textArmKey.Text = "";
             }
 
-            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, 5);
+            key = Midi.GetMidiKeyMap(MIDI_BUTTON_GROUPS.System, (int)MIDI_CONSTANTS.system_key.HOLD);
             if (key != null)
             {
                 textHoldFireChannel.Text = key.MidiChannel.ToString();
@@ -270,37 +270,37 @@ namespace BraleLio
                 {
                     textEnableChannel.Text = MidiChannel.ToString();
                     textEnableKey.Text = MidiKey.ToString();
-                    Feature = 0;
+                    Feature = (int)MIDI_CONSTANTS.system_key.ENABLE;
                 }
                 else if (radioMapPlay.Checked)
                 {
                     textPlayChannel.Text = MidiChannel.ToString();
                     textPlayKey.Text = MidiKey.ToString();
-                    Feature = 1;
+                    Feature = (int)MIDI_CONSTANTS.system_key.PLAY;
                 }
                 else if (radioMapPause.Checked)
                 {
                     textPauseChannel.Text = MidiChannel.ToString();
                     textPauseKey.Text = MidiKey.ToString();
-                    Feature = 2;
+                    Feature = (int)MIDI_CONSTANTS.system_key.PAUSE;
                 }
                 else if (radioMapStop.Checked)
                 {
                     textStopChannel.Text = MidiChannel.ToString();
                     textStopKey.Text = MidiKey.ToString();
-                    Feature = 3;
+                    Feature = (int)MIDI_CONSTANTS.system_key.STOP;
                 }
                 else if (radioMapArm.Checked)
                 {
                     textArmChannel.Text = MidiChannel.ToString();
                     textArmKey.Text = MidiKey.ToString();
-                    Feature = 4;
+                    Feature = (int)MIDI_CONSTANTS.system_key.CTRL;
                 }
                 else if (radioMapHoldFire.Checked)
                 {
                     textHoldFireChannel.Text = MidiChannel.ToString();
                     textHoldFireKey.Text = MidiKey.ToString();
-                    Feature = 5;
+                    Feature = (int)MIDI_CONSTANTS.system_key.HOLD;
                 }
 
 
