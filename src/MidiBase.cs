@@ -77,9 +77,9 @@ namespace BraleLio
                                     if (Keymap.Map[e.Message.MidiChannel].ContainsKey(e.Message.Data1))
                                     {
                                         midi_FDFeature
-                                            val = Keymap.Map[e.Message.MidiChannel][e.Message.Data1];
+                                            feature = Keymap.Map[e.Message.MidiChannel][e.Message.Data1];
 
-                                        switch (val.Group)
+                                        switch (feature.Group)
                                         {
                                             case MIDI_BUTTON_GROUPS.Lock:
                                                 RaiseLockMidiKeyEvent(e);
@@ -311,15 +311,15 @@ namespace BraleLio
         public midi_Key RemoveMidiFeature(MIDI_BUTTON_GROUPS group, int feature)
         {
             foreach (int midi_channel in Keymap.Map.Keys)
-                foreach (KeyValuePair<int, midi_FDFeature> val in Keymap.Map[midi_channel])
+                foreach (KeyValuePair<int, midi_FDFeature> entry in Keymap.Map[midi_channel])
                 {
-                    midi_FDFeature fdFeat = val.Value;
+                    midi_FDFeature fdFeat = entry.Value;
                     if (fdFeat.Group == group && fdFeat.Feature == feature)
                     {
                         midi_Key midi_key_remove =
-                            new midi_Key(midi_channel, val.Key,
+                            new midi_Key(midi_channel, entry.Key,
                                 group, feature);
-                        RemoveMidiKey(midi_channel, val.Key);
+                        RemoveMidiKey(midi_channel, entry.Key);
                         return midi_key_remove;
                     }
                 }

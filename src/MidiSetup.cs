@@ -329,7 +329,7 @@ namespace BraleLio
         /// </summary>
         private void btnSave_Click(object sender, EventArgs e)
         {
-            midi_Key temp;
+            midi_Key old;
             if (Midi != null)
             {
                 foreach (midi_Key k in temp_map)
@@ -337,10 +337,10 @@ namespace BraleLio
                     // Removing first frees the feature from whatever button held it, so after
                     // MapMidiKey the feature sits on the new button only. The old button's light
                     // is switched off.
-                    temp = Midi.RemoveMidiFeature(k.FDFeature.Group, k.FDFeature.Feature); //Unmap old button
-                    if (temp != null)
+                    old = Midi.RemoveMidiFeature(k.FDFeature.Group, k.FDFeature.Feature); //Unmap old button
+                    if (old != null)
                     {
-                        Midi.SetButtonColor(temp.MidiChannel, temp.MidiKey, MIDI_COLORS.OFF);
+                        Midi.SetButtonColor(old.MidiChannel, old.MidiKey, MIDI_COLORS.OFF);
                     }
 
                     Midi.MapMidiKey(k.MidiChannel, k.MidiKey, k.FDFeature.Group, k.FDFeature.Feature); //Map new button
