@@ -56,8 +56,8 @@ namespace BraleLio
 			labelController.Text = sController;
 			try
 			{
-				string result = txtScanRange.Text.Trim();
-				if (result.Length == 0)
+				string scanRange = txtScanRange.Text.Trim();
+				if (scanRange.Length == 0)
 				{
 					doAll = true;
 					myParent.uiListAddLine(myParent.SelectedFireControlFC.GetName() + " : full range scan");
@@ -65,13 +65,13 @@ namespace BraleLio
 				else
 				{
 					doAll = false;
-					if (result.Contains(','))
+					if (scanRange.Contains(','))
 					{
-						subMods = result.Split(',');
+						subMods = scanRange.Split(',');
 					}
 					else
 					{
-						subMods[0] = result;
+						subMods[0] = scanRange;
 					}
 					// Each entry is either "a-b" (inclusive range) or a single module number;
 					// entries are added to one dictionary, so a module listed twice, or an
@@ -131,22 +131,22 @@ namespace BraleLio
 						}
 						else
 						{
-							int one = 0;
+							int module = 0;
 							if (myParent.SelectedFireControlFC.isHexAddressed())
 							{
-								if (!int.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out one))
+								if (!int.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out module))
 								{
-									one = -1;
+									module = -1;
 								}
 							}
 							else
 							{
-								if (!int.TryParse(s, out one))
+								if (!int.TryParse(s, out module))
 								{
-									one = -1;
+									module = -1;
 								}
 							}
-							scanModules.Add(one.ToString(), 0);
+							scanModules.Add(module.ToString(), 0);
 						}
 					}
 					// A -1 key marks an entry or range bound that did not parse; the loop turns the
