@@ -900,7 +900,7 @@ namespace BraleLio
         /// Manual step. This fires the current cue, moves the clock to that cue's time, then runs
         /// the clock up to the next cue's time.
         /// </summary>
-        private bool FireCueThanAdvance()
+        private bool FireCueThenAdvance()
         {
             bool retval = false;
             BraleLioLine sdclF;
@@ -909,7 +909,7 @@ namespace BraleLio
                 sdclF = GetCurrentFiringCommand();
                 if (sdclF != null)
                 {
-                    this.LogInfo("FireCueThanAdvance : Firing cue {0} @ {1} (actual clock is {2})", sdclF.CUE, sdclF.MS, clock.GetTimeMS());
+                    this.LogInfo("FireCueThenAdvance : Firing cue {0} @ {1} (actual clock is {2})", sdclF.CUE, sdclF.MS, clock.GetTimeMS());
                     if (FireCueLine(sdclF))
                         parentForm.uiStatus3(string.Format("{0} {1} {2}", parentForm.rmGetString("STR_Fired"), parentForm.rmGetString("STR_Cue"), sdclF.CUE));
                     long ms = sdclF.MS;
@@ -995,7 +995,7 @@ namespace BraleLio
         
         public bool FireCueAndAdvance()
         {
-            return (FireCueThanAdvance());
+            return (FireCueThenAdvance());
         }
         public bool FireMacroCue(int index)
         {
