@@ -476,7 +476,7 @@ namespace BraleLio
                 // An empty list means scan every address from 0 to 127.
                 if (listModules.Count == 0)
                 {
-                    for (int x = 0; x <= 127; x++)
+                    for (int x = 0; x <= MAX_MODULE; x++)
                         listModules.Add(x);
                 }
 
@@ -493,7 +493,7 @@ namespace BraleLio
                     lock (firingLock)
                     {
                         bPacket[0] = (byte)(xAddress | module);
-                        bPacket[1] = (byte)xStatus;
+                        bPacket[1] = xStatus;
                         try
                         {
                             comPort.ComPort.Write(bPacket, 0, 2);
