@@ -1820,8 +1820,7 @@ namespace BraleLio
         void LogDebugEx(string str, Exception ex)
         {
             if (Log == null) { return; }
-            string str2 = string.Format("{0} {1}", myName, str);
-            Log.Debug(str2, ex);
+            Log.Debug(string.Format("{0} {1}", myName, str), ex);
         }
 
         void LogInfo(string format, params object[] args)
@@ -1834,8 +1833,7 @@ namespace BraleLio
         void LogInfoEx(string str, Exception ex)
         {
             if (Log == null) { return; }
-            string str2 = string.Format("{0} {1}", myName, str);
-            Log.Info(str2, ex);
+            Log.Info(string.Format("{0} {1}", myName, str), ex);
         }
 
         void LogWarn(string format, params object[] args)
@@ -1848,8 +1846,7 @@ namespace BraleLio
         void LogWarnEx(string str, Exception ex)
         {
             if (Log == null) { return; }
-            string str2 = string.Format("{0} {1}", myName, str);
-            Log.Warn(str2, ex);
+            Log.Warn(string.Format("{0} {1}", myName, str), ex);
         }
 
         void LogError(string format, params object[] args)
@@ -1862,8 +1859,7 @@ namespace BraleLio
         void LogErrorEx(string str, Exception ex)
         {
             if (Log == null) { return; }
-            string str2 = string.Format("{0} {1}", myName, str);
-            Log.Error(str2, ex);
+            Log.Error(string.Format("{0} {1}", myName, str), ex);
         }
 
         #endregion
