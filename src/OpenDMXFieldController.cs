@@ -470,7 +470,7 @@ namespace BraleLio
             if (parentForm.isComTestMode())
             {
                 fdl.FIRED = true;
-                lock (firedIndexes) firedIndexes.Add((int)fdl.INDEX);
+                lock (firedIndexes) firedIndexes.Add(fdl.INDEX);
                 return;
             }
 
@@ -561,7 +561,7 @@ namespace BraleLio
                     }
 
                     fdl.FIRED = true;
-                    lock (firedIndexes) firedIndexes.Add((int)fdl.INDEX);
+                    lock (firedIndexes) firedIndexes.Add(fdl.INDEX);
                 }
                 else
                 {
@@ -587,7 +587,7 @@ namespace BraleLio
                     if (CustomDMXDevice(type, args))
                     {
                         fdl.FIRED = true;
-                        lock (firedIndexes) firedIndexes.Add((int)fdl.INDEX);
+                        lock (firedIndexes) firedIndexes.Add(fdl.INDEX);
                     }
                 }
             }
@@ -736,7 +736,7 @@ namespace BraleLio
                 {
                     const double max = 360;
                     const double device = 540;
-                    double temp = (double)pan;
+                    double temp = pan;
                     temp *= (max / device);
                     pan = FDUtilities.DegToByte((short)temp);
                 }
@@ -802,10 +802,10 @@ namespace BraleLio
                     color = 0040;
                 }
 
-                comPort.Send((UInt16)(mod + 7), (UInt16)color);
+                comPort.Send((UInt16)(mod + 7), color);
             }
 
-            comPort.Send((UInt16)(mod + 5), (UInt16)value);
+            comPort.Send((UInt16)(mod + 5), value);
 
             DateTime end;
 
@@ -1023,14 +1023,14 @@ namespace BraleLio
         {
             UInt16 chan = (UInt16)(mod + 4);
             UInt16 correctedSeq = (UInt16)(Math.Round(seq * 2.55));
-            comPort.Send(chan, (UInt16)correctedSeq);
+            comPort.Send(chan, correctedSeq);
             DateTime expireTime = DateTime.Now.AddMilliseconds(8000);
             deviceDurations.Add(chan, expireTime);    // Add in duration seq will run.
                                                       //Wait One Cycle
             LogDebug("Firing X2Wave sequence {0} on device: {1} ({2})", seq, mod, chan);
 
             chan = (UInt16)(mod + 2);
-            deviceDurations.Add(chan, expireTime, DateTime.Now.AddMilliseconds(comPort.DMX_CYCLE_MS + 20), (UInt16)255);
+            deviceDurations.Add(chan, expireTime, DateTime.Now.AddMilliseconds(comPort.DMX_CYCLE_MS + 20), 255);
             LogDebug("Adding X2Wave device {0} to start in one cycle", mod);
 
             waitHandle.Set();   // in case the work thread is sleeping with not right values!
