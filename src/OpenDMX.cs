@@ -268,10 +268,10 @@ namespace BraleLio
                 //Pre message headers
                 if (comType == FCTypes.DMXUSBPro)
                 {
-                    IntPtr ptr2 = Marshal.AllocHGlobal(4);
-                    Marshal.Copy(new byte[] { 0x7e, 0x06, 0x01, 0x02 }, 0, ptr2, 4);
-                    status = FtdiInterop.FT_Write(handle, ptr2, (uint)4, ref wbytes);
-                    Marshal.FreeHGlobal(ptr2);
+                    IntPtr headerPtr = Marshal.AllocHGlobal(4);
+                    Marshal.Copy(new byte[] { 0x7e, 0x06, 0x01, 0x02 }, 0, headerPtr, 4);
+                    status = FtdiInterop.FT_Write(handle, headerPtr, 4, ref wbytes);
+                    Marshal.FreeHGlobal(headerPtr);
                 }
 
                 status = FtdiInterop.FT_Write(handle, ptr, (uint)length, ref wbytes);
@@ -279,10 +279,10 @@ namespace BraleLio
                 //Post message headers
                 if (comType == FCTypes.DMXUSBPro)
                 {
-                    IntPtr ptr3 = Marshal.AllocHGlobal(1);
-                    Marshal.Copy(new byte[] { 0xe7 }, 0, ptr3, 1);
-                    status = FtdiInterop.FT_Write(handle, ptr3, (uint)1, ref wbytes);
-                    Marshal.FreeHGlobal(ptr3);
+                    IntPtr endPtr = Marshal.AllocHGlobal(1);
+                    Marshal.Copy(new byte[] { 0xe7 }, 0, endPtr, 1);
+                    status = FtdiInterop.FT_Write(handle, endPtr, 1, ref wbytes);
+                    Marshal.FreeHGlobal(endPtr);
                 }
 
                 return (Int32)wbytes;
