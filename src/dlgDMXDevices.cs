@@ -128,7 +128,6 @@ namespace BraleLio {
         /// Returns -1 when no row is selected; MultiSelect is off, so at most one row is selected.
         /// </summary>
         private int SelectedChannel() {
-            ListView.SelectedIndexCollection indexes = listDMXDevices.SelectedIndices;
             int SelectedIndex = -1;
             if (listDMXDevices.SelectedIndices.Count > 0) {
                 SelectedIndex = listDMXDevices.SelectedIndices[0];
@@ -233,11 +232,11 @@ namespace BraleLio {
 
             for (int index = 1; index <= dmx_devicemap.MaxChannel; index++) {
                 lvItem = listDMXDevices.Items[index];                
-                string mystr = lvItem.SubItems[DMXListCol.SDCol].Text;
+                string cellText = lvItem.SubItems[DMXListCol.SDCol].Text;
                 DMXSDColumns itemsd = DMXSDColumns.NONE;
                 // When parsing fails, itemsd becomes the enum's default value, so blank cells are
                 // stored as that.
-                Enum.TryParse<DMXSDColumns>(mystr, out itemsd);
+                Enum.TryParse<DMXSDColumns>(cellText, out itemsd);
                 // A new map has no keys yet, so the first save adds each channel and later saves
                 // overwrite them.
                 if (!map.Map.ContainsKey(index)) {
