@@ -151,9 +151,7 @@ namespace BraleLio
             // old timeout.
             while ((currentState != OpenDMXStates.Cancel) && (!worker.CancellationPending))
             {
-                DateTime start = DateTime.Now;
-
-                TimeSpan elapsed = DateTime.Now - start;
+                TimeSpan remaining;
 
                 int fire_wait = System.Int32.MaxValue;
                 int ctrl_wait = System.Int32.MaxValue;
@@ -255,9 +253,9 @@ namespace BraleLio
                                 if (dev.Value.data != dev.Value.endValue)
                                 {
                                     TimeSpan totalTime = dev.Value.expireTime - dev.Value.startTime;
-                                    elapsed = dev.Value.expireTime - DateTime.Now;
+                                    remaining = dev.Value.expireTime - DateTime.Now;
                                     double total = totalTime.TotalMilliseconds;
-                                    double remain = elapsed.TotalMilliseconds;
+                                    double remain = remaining.TotalMilliseconds;
                                     double factor = remain / total;
 
                                     // Clamping covers the tick after expireTime and a startTime
@@ -301,11 +299,11 @@ namespace BraleLio
                             {
                                 // Plain timed device: sleep only until its expiry. The result can
                                 // be negative when already past, which is clamped to 0 below.
-                                elapsed = dev.Value.expireTime - DateTime.Now;
+                                remaining = dev.Value.expireTime - DateTime.Now;
 
-                                if (elapsed.TotalMilliseconds < ctrl_wait)
+                                if (remaining.TotalMilliseconds < ctrl_wait)
                                 {
-                                    ctrl_wait = (int)elapsed.TotalMilliseconds;
+                                    ctrl_wait = (int)remaining.TotalMilliseconds;
                                 }
                             }
                         }
@@ -736,9 +734,9 @@ namespace BraleLio
                 {
                     const double max = 360;
                     const double device = 540;
-                    double temp = pan;
-                    temp *= (max / device);
-                    pan = FDUtilities.DegToByte((short)temp);
+                    double degrees = pan;
+                    degrees *= (max / device);
+                    pan = FDUtilities.DegToByte((short)degrees);
                 }
             }
             if (tilt >= 0)
@@ -1001,10 +999,10 @@ namespace BraleLio
             UInt16 chan = (UInt16)(mod + 5);        // MUST BE BOTH DEVICES!
             if (dur > 0)
             {
-                UInt16 temp = 128;
-                comPort.Send(chan, temp);    // arm Spinning Jet with a speed
+                UInt16 armSpeed = 128;
+                comPort.Send(chan, armSpeed);    // arm Spinning Jet with a speed
                 chan = mod;
-                comPort.Send(chan, temp);
+                comPort.Send(chan, armSpeed);
                 LogDebug("Setting safety on X2Wave device {0} to on", mod);
             }
             else
