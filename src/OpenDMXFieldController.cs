@@ -563,8 +563,7 @@ namespace BraleLio
                 }
                 else
                 {
-                    DMXArgs args;
-                    args = new DMXArgs();
+                    DMXArgs args = new DMXArgs();
                     args.mod = (short)mod;
                     args.pin = (short)pin;
                     args.dur = dur;
@@ -1086,7 +1085,7 @@ namespace BraleLio
             if (map != null)
             {
                 short durSlot = -1;
-                for(short i = 0; i < 15; i++)
+                for(short i = 0; i < dmx_devicemap.MaxChannel; i++)
                 {
                     DMXSDColumns mapdata = map.Map[i + 1];
                     short value = -1;
