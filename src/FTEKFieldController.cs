@@ -1423,27 +1423,27 @@ namespace BraleLio
 
                     // Start programming process per controller/slave
                     byte[] data;
-                    byte[] whoopsie;
+                    byte[] finishData;
 
                     Log.Info("STARTING SCRIPT DOWNLOAD TO FIRETEK CONTROLLERS");
                     parentForm.uiSetProgressBarMax(firingScript.Count());
                     // Controllers are sent in the order they first appear in the script, and each
                     // controller's lines keep their script order.
-                    foreach (KeyValuePair<byte, List<ScriptFile.BraleLioLine>> line in Controllers)
+                    foreach (KeyValuePair<byte, List<ScriptFile.BraleLioLine>> controllerLines in Controllers)
                     {
                         //send commands to master
-                        foreach (ScriptFile.BraleLioLine key in line.Value)
+                        foreach (ScriptFile.BraleLioLine scriptLine in controllerLines.Value)
                         {
                             parentForm.uiSetProgressBarIncrement(1);
 
                             byte controller;
-                            if( byte.TryParse(key.CONTROLLER, out controller) == false )
+                            if( byte.TryParse(scriptLine.CONTROLLER, out controller) == false )
                             {
                                 controller = 0;
                             }
 
                             // Send Firing Line cmds
-                            data = comPort.CreateProgrammingMsg(controller, (byte)key.MODULE, (byte)key.PIN, false, key.MS, 0x00, key.PresetLocks);
+                            data = comPort.CreateProgrammingMsg(controller, (byte)scriptLine.MODULE, (byte)scriptLine.PIN, false, scriptLine.MS, 0x00, scriptLine.PresetLocks);
                             // The bytes are written directly to the port, and ReceiveStatusMsg is
                             // used to read the acknowledgement of each line.
                             comPort.ComPort.Write(data, 0, data.Count());
@@ -1461,9 +1461,9 @@ namespace BraleLio
                                 data[10], // Time_LL
                                 data[11], // Lightgates
                                 data[12], // Checksum
-                                key.MODULE,
-                                key.PIN,
-                                key.MS
+                                scriptLine.MODULE,
+                                scriptLine.PIN,
+                                scriptLine.MS
                                 );
 
                             device = comPort.ReceiveStatusMsg();
@@ -1471,29 +1471,29 @@ namespace BraleLio
                             // Did our reads go OK?
                             if (device.Timeout == true || device.ErrorA > 0 || device.ErrorB > 0 || device.ReadExcept != null)
                             {
-                                Log.WarnFormat("SENDING PROGRAM : Had a problem sending script to device {0}!", key.CONTROLLER);
-                                AddLineToList( String.Format("{0} {1} {2}!", parentForm.rmGetString("STR_Error"), parentForm.rmGetString("STR_Downloading"), key.CONTROLLER) );
+                                Log.WarnFormat("SENDING PROGRAM : Had a problem sending script to device {0}!", scriptLine.CONTROLLER);
+                                AddLineToList( String.Format("{0} {1} {2}!", parentForm.rmGetString("STR_Error"), parentForm.rmGetString("STR_Downloading"), scriptLine.CONTROLLER) );
                                 return;
                             }
                         }
 
 
                         // Send FinishProgramming    
-                        whoopsie = comPort.CreateFinishProgrammingMsg(line.Key, 0x00, (byte)line.Value.Count, 0x00, 0x00, 0x00);
-                        comPort.ComPort.Write(whoopsie, 0, whoopsie.Count());
+                        finishData = comPort.CreateFinishProgrammingMsg(controllerLines.Key, 0x00, (byte)controllerLines.Value.Count, 0x00, 0x00, 0x00);
+                        comPort.ComPort.Write(finishData, 0, finishData.Count());
 
                         Log.DebugFormat("FINISH PROGRAMMING : {0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2} {8:X2} {9:X2} {10:X2} ",
-                                whoopsie[0],  // SOH
-                                whoopsie[1],  // MessageID
-                                whoopsie[2],  // NB
-                                whoopsie[3],  // Controller
-                                whoopsie[4],  // FinalLineNumber
-                                whoopsie[5],  // HH
-                                whoopsie[6],  // HL
-                                whoopsie[7],  // LH
-                                whoopsie[8],  // LL
-                                whoopsie[9],  // FinalLine   
-                                whoopsie[10]  // Checksum
+                                finishData[0],  // SOH
+                                finishData[1],  // MessageID
+                                finishData[2],  // NB
+                                finishData[3],  // Controller
+                                finishData[4],  // FinalLineNumber
+                                finishData[5],  // HH
+                                finishData[6],  // HL
+                                finishData[7],  // LH
+                                finishData[8],  // LL
+                                finishData[9],  // FinalLine   
+                                finishData[10]  // Checksum
                             );
 
                         device = comPort.ReceiveStatusMsg();
