@@ -1066,7 +1066,7 @@ namespace BraleLio
 
                     if (ModulesAndPins.Modules.ContainsKey(mod) == false)
                     {
-                        ModulesAndPins.AddModule(mod, (int)MaxPin());
+                        ModulesAndPins.AddModule(mod, MaxPin());
                     }
                     ModulesAndPins.Modules[mod].Status = ModuleStatus.ScanModuleStatus.ModuleInScript;
                     // A pin that the module cannot hold is reported to the user and skipped. The
@@ -1731,9 +1731,7 @@ namespace BraleLio
 
         public bool OpenComPort()
         {
-            bool ret = false;
-            ret = InitComms();
-            return ret;
+            return InitComms();
         }
 
         public void CloseComPort()
