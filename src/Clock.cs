@@ -85,12 +85,12 @@ namespace BraleLio
 
             try
             {
-                TimeSpan currTime = TimeSpan.FromMilliseconds(milliseconds);
+                TimeSpan offset = TimeSpan.FromMilliseconds(milliseconds);
 
                 // Moving startTime back by the given offset makes GetTime return that offset right
                 // after the sync. For example, a sync to 5000 ms sets startTime 5 s before
                 // syncTime.
-                startTime = syncTime - currTime;
+                startTime = syncTime - offset;
 
                 // The end time is relative to startTime, so it must be recomputed after startTime
                 // moves.
@@ -113,9 +113,9 @@ namespace BraleLio
 
             try
             {
-                TimeSpan currTime = TimeSpan.FromMilliseconds(milliseconds);
+                TimeSpan endOffset = TimeSpan.FromMilliseconds(milliseconds);
 
-                endTime = startTime + currTime;
+                endTime = startTime + endOffset;
             }
             catch (Exception)
             {
@@ -133,10 +133,10 @@ namespace BraleLio
 
             try
             {
-                TimeSpan currTime = endTime - syncTime.Add(stopWatch.Elapsed);
-                if (currTime.TotalMilliseconds >= 0)
+                TimeSpan timeLeft = endTime - syncTime.Add(stopWatch.Elapsed);
+                if (timeLeft.TotalMilliseconds >= 0)
                 {
-                    countDown = (long)currTime.TotalMilliseconds;
+                    countDown = (long)timeLeft.TotalMilliseconds;
                 }
                 else
                 {
