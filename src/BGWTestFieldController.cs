@@ -145,7 +145,7 @@ namespace BraleLio
                     default:
                         // Any state other than Play parks the worker until SetState,
                         // DownloadScriptToController or CloseWorkThread signals the handle.
-                        waitHandle.WaitOne(-1);
+                        waitHandle.WaitOne(System.Threading.Timeout.Infinite);
                         break;
                 }
             }
@@ -536,7 +536,7 @@ namespace BraleLio
         }
 
 
-        public void SetModuleLock(string pos, bool enable)
+        public void SetModuleLock(string module, bool enable)
         {
         }
 

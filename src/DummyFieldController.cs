@@ -67,7 +67,7 @@ namespace BraleLio
             {
                 // Blocks with no timeout until CloseWorkThread sets the handle, so the loop
                 // condition is only checked again after each wake-up.
-                waitHandle.WaitOne(-1);
+                waitHandle.WaitOne(Timeout.Infinite);
                 previousState = currentState;
             }
         }
@@ -175,7 +175,7 @@ namespace BraleLio
         public void ClearLockouts() { }
         public void SetLockout(int index, bool enable) { }
         public void SetPosLock(string pos, bool enable) { }
-        public void SetModuleLock(string pos, bool enable) { }
+        public void SetModuleLock(string module, bool enable) { }
         public void SetPresetLock(byte mask) { }
 
         public bool SetJoinEnable(bool enable) { return false; }

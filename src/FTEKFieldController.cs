@@ -1839,7 +1839,7 @@ namespace BraleLio
             comPort.Send(data);
         }
 
-        public void SetModuleLock(string pos, bool enable)
+        public void SetModuleLock(string module, bool enable)
         {
             // Not in use
         }

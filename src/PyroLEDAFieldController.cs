@@ -103,7 +103,7 @@ namespace BraleLio
             {
                 // Blocks with no timeout until the handle is set. Each wake records the current
                 // state, then the loop checks for Cancel state or a pending cancellation.
-                waitHandle.WaitOne(-1);
+                waitHandle.WaitOne(Timeout.Infinite);
                 previousState = currentState;
             }
         }
@@ -288,7 +288,7 @@ namespace BraleLio
         public void SetPosLock(string pos, bool enable)
         {
         }
-        public void SetModuleLock(string pos, bool enable)
+        public void SetModuleLock(string module, bool enable)
         {
         }
 
