@@ -239,11 +239,6 @@ namespace BraleLio
             if (String.IsNullOrWhiteSpace(theType)) return;
             ushort thisModule = fdl.MODULE;
             ushort thisPin = fdl.PIN;
-            ushort com2;
-            // A missing or non-numeric value leaves 0 instead of throwing.
-            if (!ushort.TryParse(fdl.CUSTOM2, out com2)) com2 = 0;
-            ushort com3;
-            if (!ushort.TryParse(fdl.REF, out com3)) com3 = 0;
 
             try
             {
