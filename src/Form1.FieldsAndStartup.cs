@@ -855,8 +855,8 @@ namespace BraleLio
                            COPYDATASTRUCT cds = (COPYDATASTRUCT)
                                m.GetLParam(typeof(COPYDATASTRUCT));
 
-                           int heartbeatMS = ((IntPtr)cds.dwData).ToInt32() >> 8;
-                           int type = ((IntPtr)cds.dwData).ToInt32() & 0xFF;
+                           int heartbeatMS = cds.dwData.ToInt32() >> 8;
+                           int type = cds.dwData.ToInt32() & 0xFF;
 
                            // Type 0x0F starts playing from zero. Types 0x16 and 0x28 start playing
                            // at the sent position. All three arm the heartbeat watchdog and count

@@ -491,7 +491,7 @@ namespace BraleLio
 
             // Only the high nibble 0x90 (note on) is tested. MidiChannel is passed separately, so
             // a press on any channel is accepted.
-            if ((int)command == 0x90)  // 144 = ON, REGARDLESS of MIDI CHANNEL
+            if (command == ChannelCommand.NoteOn)  // 144 = ON, REGARDLESS of MIDI CHANNEL
             {
                 midi_Key key = midiKeypad.GetMidiKeyMap(channel, note);
                 // Feature numbers start at 1, while list rows start at 0, so feature 1 selects row

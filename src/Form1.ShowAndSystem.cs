@@ -566,7 +566,7 @@ namespace BraleLio
             }
         }
 
-        private void SystemBaudRadeSelectedIndexChanged(object sender, EventArgs e)
+        private void SystemBaudRateSelectedIndexChanged(object sender, EventArgs e)
         {
             if (formLoaded)
             {

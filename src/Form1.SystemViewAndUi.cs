@@ -50,7 +50,7 @@ namespace BraleLio
       {
        t.Nodes.Add("COMPORTSTATUS");
       }
-      t.Nodes[1].Text = FCNames[name].TestConnection() == 0 ? "Comport OK" : "COMPORT NOT WORKING!";
+      t.Nodes[1].Text = FCNames[name].TestConnection() == ComPortStatus.COM_OK ? "Comport OK" : "COMPORT NOT WORKING!";
       t.Expand();
      }
      else
@@ -71,7 +71,7 @@ namespace BraleLio
    {
     // A nonzero TestConnection result overrides every other state, so an armed controller that
     // stops answering shows plain.
-    if ((int) FCNames[name].TestConnection() != 0)
+    if (FCNames[name].TestConnection() != ComPortStatus.COM_OK)
     {
      SetViewNodeForeColor(name, Color.Black);
      SetViewNodeBackColor(name, systemFCView.BackColor);

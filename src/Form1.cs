@@ -445,7 +445,7 @@ namespace BraleLio
 
         private void cboBaudRate_SelectedIndexChanged(object sender, EventArgs e)
         {
-            SystemBaudRadeSelectedIndexChanged(sender, e);
+            SystemBaudRateSelectedIndexChanged(sender, e);
         }
 
         private void cboDataBits_SelectedIndexChanged(object sender, EventArgs e)
