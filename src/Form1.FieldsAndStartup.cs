@@ -481,7 +481,7 @@ namespace BraleLio
         {
             // BUILD THE STATUS 1 STRING
             string rmString = "";
-            string retString, label;
+            string label;
             Color labelBack, labelFore;
             
             // The status line is composed as [Armed:]Pause|Firing|Ready[:Holding]. For example,

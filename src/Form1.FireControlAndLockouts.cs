@@ -490,10 +490,10 @@ namespace BraleLio
                 string strMod = RM.GetString("STR_Modules");
                 if (text.Contains(strMod))
                 {
-                    string strMod2 = text.Substring(text.LastIndexOf("\\") + 1);
-                    if (!strMod2.Contains(strMod))
+                    string moduleLine = text.Substring(text.LastIndexOf("\\") + 1);
+                    if (!moduleLine.Contains(strMod))
                     {
-                        textModule.Text = strMod2.Substring(0, strMod2.IndexOf(" :"));
+                        textModule.Text = moduleLine.Substring(0, moduleLine.IndexOf(" :"));
                         // The Fire button reads PyroDigital modules in hex.
                         if (GetManualFireController() is PDFieldController)
                             textModule.Text = String.Format("{0:X1}", int.Parse(textModule.Text));

@@ -1100,18 +1100,18 @@ namespace BraleLio
         public void InitMidiKeypad(bool fromIniFile)
         {
             // midi keypad
-            string temp = utils.IniGetValue(IniKeys.MidiKeypadInputID);
+            string iniValue = utils.IniGetValue(IniKeys.MidiKeypadInputID);
             // An empty ini value keeps the current device ID, and an unparsable value sets it to
             // 0.
-            if (!string.IsNullOrWhiteSpace(temp)) 
+            if (!string.IsNullOrWhiteSpace(iniValue)) 
             {
-                int.TryParse(temp, out _midiKeypadInputID);
+                int.TryParse(iniValue, out _midiKeypadInputID);
             }
 
-            temp = utils.IniGetValue(IniKeys.MidiKeypadOutputID);
-            if (!string.IsNullOrWhiteSpace(temp))
+            iniValue = utils.IniGetValue(IniKeys.MidiKeypadOutputID);
+            if (!string.IsNullOrWhiteSpace(iniValue))
             {
-                int.TryParse(temp, out _midiKeypadOutputID);
+                int.TryParse(iniValue, out _midiKeypadOutputID);
             }
 
             try // to open and initialize MIDI device
@@ -1157,8 +1157,8 @@ namespace BraleLio
 
                 if (fromIniFile)
                 {
-                    temp = utils.IniGetValue(IniKeys.KeymapLayoutPath);
-                    midiKeypad.LoadFromDisk(temp);
+                    iniValue = utils.IniGetValue(IniKeys.KeymapLayoutPath);
+                    midiKeypad.LoadFromDisk(iniValue);
                 }
                 else
                 {

@@ -35,14 +35,14 @@ namespace BraleLio
 
         void SettingsRefreshRateTextChanged(object sender, EventArgs e)
         {
-            int t;
-            int.TryParse(textRefreshRate.Text, out t);
+            int rate;
+            int.TryParse(textRefreshRate.Text, out rate);
             // The timer interval is clamped to 100–5000 ms. Unparsable text gives 0 and therefore
             // 100. The INI keeps the raw text, so "50" is stored but 100 is used.
-            if (t < 100) t = 100;
-            if (t > 5000) t = 5000;
+            if (rate < 100) rate = 100;
+            if (rate > 5000) rate = 5000;
             utils.IniUpdate(FDUtilities.IniKeys.ListRefreshRate, textRefreshRate.Text);
-            listRefreshRate = t;
+            listRefreshRate = rate;
             scriptRefresh.Interval = listRefreshRate;
             Log.Info("listRefreshRate changed to " + textRefreshRate.Text);
         }
@@ -52,10 +52,10 @@ namespace BraleLio
             // Skipped during form load, so setting the checkbox from saved settings does not write
             // back to the INI.
             if (!formLoaded) return;
-            bool f = chkFirstTime.Checked;
-            _isFirstTimeWiz = f;
-            utils.IniUpdate(FDUtilities.IniKeys.FirstTimeWiz, f.ToString());
-            Log.Info("First Time Wiz flag changed to " + f.ToString());
+            bool firstTime = chkFirstTime.Checked;
+            _isFirstTimeWiz = firstTime;
+            utils.IniUpdate(FDUtilities.IniKeys.FirstTimeWiz, firstTime.ToString());
+            Log.Info("First Time Wiz flag changed to " + firstTime.ToString());
             // Turning the flag on resets every first-time page flag so each wizard page shows
             // again. Turning it off leaves those flags as they are.
             if (_isFirstTimeWiz)
@@ -910,18 +910,18 @@ namespace BraleLio
             // text, TIME holds HH:MM:SS:FF text; MS holds milliseconds.
             if (listView.Columns.ContainsKey("FIRE TIME"))
             {   // we're using the EIC script file
-                string hhumd = item.SubItems[listView.Columns["FIRE TIME"].Index].Text;
-                nextFiringTime = ScriptFile.GetMSfromHHMMSSMS(hhumd);
+                string fireTime = item.SubItems[listView.Columns["FIRE TIME"].Index].Text;
+                nextFiringTime = ScriptFile.GetMSfromHHMMSSMS(fireTime);
             }
             else if (listView.Columns.ContainsKey("MS"))
             {   // we're using the FD script file
-                string ums = item.SubItems[listView.Columns["MS"].Index].Text;
-                long.TryParse(ums, out nextFiringTime);
+                string msText = item.SubItems[listView.Columns["MS"].Index].Text;
+                long.TryParse(msText, out nextFiringTime);
             }
             else if (listView.Columns.ContainsKey("TIME"))
             {   // we're using the STARFX script file
-                string tstring = item.SubItems[listView.Columns["TIME"].Index].Text;
-                nextFiringTime = ScriptFile.GetMSfromHHMMSSFF(tstring);
+                string timeText = item.SubItems[listView.Columns["TIME"].Index].Text;
+                nextFiringTime = ScriptFile.GetMSfromHHMMSSFF(timeText);
             }
             if (listView.Columns.ContainsKey("CONTROL")) contName = item.SubItems[listView.Columns["CONTROL"].Index].Text;
             if (listView.Columns.ContainsKey("ADDR")) address = item.SubItems[listView.Columns["ADDR"].Index].Text;
@@ -1171,17 +1171,17 @@ namespace BraleLio
                 }
                 {
                     // auto scroll to display in the future
-                    int dex;
+                    int scrollIndex;
                     if (_isPlaying)
                     {
                         // Scrolls 15 rows ahead of the last fired cue when the list has that many.
                         // Example: 100 rows with the last fired at 40 scrolls to 55; with the last
                         // fired at 90 it stays on 90.
-                        dex = (lastFiredIndex < listViewScript.Items.Count - 15) ? lastFiredIndex + 15 : lastFiredIndex; // 15 lookahead if we've got it
-                        if (dex > -1)
+                        scrollIndex = (lastFiredIndex < listViewScript.Items.Count - 15) ? lastFiredIndex + 15 : lastFiredIndex; // 15 lookahead if we've got it
+                        if (scrollIndex > -1)
                         {
                             // ensure the row is visible
-                            item = listViewScript.Items[dex];
+                            item = listViewScript.Items[scrollIndex];
                             // Selecting and then deselecting leaves no visible selection.
                             // EnsureVisible does the actual scrolling.
                             item.Selected = true;

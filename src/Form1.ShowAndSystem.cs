@@ -697,36 +697,36 @@ namespace BraleLio
             // and a stored key shows its text again. Stop bits 1.5 is keyed 3 and 2 is keyed 2, so
             // these keys are not in display order. The same dictionary is cleared and reused for
             // parity and handshake, each getting its own BindingSource.
-            Dictionary<Int32, string> StopBits = new Dictionary<int, string>();
-            StopBits.Add(0, "0");
-            StopBits.Add(1, "1");
-            StopBits.Add(3, "1.5");
-            StopBits.Add(2, "2");
-            cboStopBits.DataSource = new BindingSource(StopBits, null);
+            Dictionary<Int32, string> choices = new Dictionary<int, string>();
+            choices.Add(0, "0");
+            choices.Add(1, "1");
+            choices.Add(3, "1.5");
+            choices.Add(2, "2");
+            cboStopBits.DataSource = new BindingSource(choices, null);
             cboStopBits.DisplayMember = "Value";
             cboStopBits.ValueMember = "Key";
-            cboStopBits.Text = StopBits.FirstOrDefault(p => p.Key.ToString() == utils.IniGetValue(FDUtilities.IniKeys.StopBits)).Value;
+            cboStopBits.Text = choices.FirstOrDefault(p => p.Key.ToString() == utils.IniGetValue(FDUtilities.IniKeys.StopBits)).Value;
 
-            StopBits.Clear();
-            StopBits.Add(0, "None");
-            StopBits.Add(1, "Odd");
-            StopBits.Add(2, "Even");
-            StopBits.Add(3, "Mark");
-            StopBits.Add(4, "Space");
-            cboParity.DataSource = new BindingSource(StopBits, null);
+            choices.Clear();
+            choices.Add(0, "None");
+            choices.Add(1, "Odd");
+            choices.Add(2, "Even");
+            choices.Add(3, "Mark");
+            choices.Add(4, "Space");
+            cboParity.DataSource = new BindingSource(choices, null);
             cboParity.DisplayMember = "Value";
             cboParity.ValueMember = "Key";
             cboParity.Text = utils.IniGetValue(FDUtilities.IniKeys.Parity);
 
-            StopBits.Clear();
-            StopBits.Add(0, "None");
-            StopBits.Add(1, "XOnXOff");
-            StopBits.Add(2, "RTS");
-            StopBits.Add(3, "RTS XOnXOff");
-            cboHandshake.DataSource = new BindingSource(StopBits, null);
+            choices.Clear();
+            choices.Add(0, "None");
+            choices.Add(1, "XOnXOff");
+            choices.Add(2, "RTS");
+            choices.Add(3, "RTS XOnXOff");
+            cboHandshake.DataSource = new BindingSource(choices, null);
             cboHandshake.DisplayMember = "Value";
             cboHandshake.ValueMember = "Key";
-            cboHandshake.Text = StopBits.FirstOrDefault(p => p.Key.ToString() == utils.IniGetValue(FDUtilities.IniKeys.Handshake)).Value;
+            cboHandshake.Text = choices.FirstOrDefault(p => p.Key.ToString() == utils.IniGetValue(FDUtilities.IniKeys.Handshake)).Value;
         }
 
         /// <summary>

@@ -395,8 +395,8 @@ namespace BraleLio
 
         private void btnAbout_Click(object sender, EventArgs e)
         {
-            AboutBox1 f = new AboutBox1();
-            f.Show();
+            AboutBox1 about = new AboutBox1();
+            about.Show();
         }
 
         private void btnHelp_Click(object sender, EventArgs e)
