@@ -40,8 +40,8 @@ namespace BraleLio.Tests
             form?.Close();
             foreach (Process p in processes)
             {
-                if (!p.HasExited)
-                    p.Kill();
+                // A process may end on its own between the check and the kill.
+                try { if (!p.HasExited) p.Kill(); } catch (SystemException) { }
                 p.WaitForExit();
             }
             Defaults();
