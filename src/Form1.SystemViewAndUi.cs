@@ -204,6 +204,10 @@ namespace BraleLio
      comboFCNames.DataSource = new BindingSource(FCNames, null);
 
      _selectedSystemFC = null;
+     if (_selectedCtrlFC == name)
+     {
+      _selectedCtrlFC = null;
+     }
      UpdateUIToSelectedFC();
     }
    }

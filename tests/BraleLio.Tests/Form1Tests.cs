@@ -292,10 +292,16 @@ namespace BraleLio.Tests
             Assert.True(pd.isComPortOpen());
             Assert.NotSame(dmx, Open(FCTypes.OpenDMX, "DMX1"));
 
+            // Deleting the Fire Control tab's controller leaves no selection there that a serial setting would look up.
+            TreeView fireTree = Find<TreeView>("viewCtrlModPin");
+            Call(form, "viewCtrlModPin_AfterSelect", fireTree, new TreeViewEventArgs(fireTree.Nodes.Cast<TreeNode>().Single(n => n.Text == "DMX1")));
+            Assert.Equal("DMX1", form.SelectedFireControlFC.GetName());
             tree.SelectedNode = node;
             Call(form, "systemFCView_KeyDown", tree, new KeyEventArgs(Keys.Delete));
             Assert.DoesNotContain(tree.Nodes.Cast<TreeNode>(), n => n.Text == "DMX1");
             Assert.False(Get<Dictionary<string, IFieldController>>(form, "FCNames").ContainsKey("DMX1"));
+            ComboBox baud = Find<ComboBox>("cboBaudRate");
+            baud.SelectedIndex = (baud.SelectedIndex + 1) % baud.Items.Count;
             tree.SelectedNode = null;
             Call(form, "systemFCView_KeyDown", tree, new KeyEventArgs(Keys.Delete));
         }
