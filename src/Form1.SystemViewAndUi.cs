@@ -207,6 +207,7 @@ namespace BraleLio
      if (_selectedCtrlFC == name)
      {
       _selectedCtrlFC = null;
+      EnableFireControlButtons();
      }
      UpdateUIToSelectedFC();
     }

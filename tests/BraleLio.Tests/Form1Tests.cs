@@ -300,6 +300,7 @@ namespace BraleLio.Tests
             Call(form, "systemFCView_KeyDown", tree, new KeyEventArgs(Keys.Delete));
             Assert.DoesNotContain(tree.Nodes.Cast<TreeNode>(), n => n.Text == "DMX1");
             Assert.False(Get<Dictionary<string, IFieldController>>(form, "FCNames").ContainsKey("DMX1"));
+            Assert.False(Find<Button>("btnEnableFire").Enabled);
             ComboBox baud = Find<ComboBox>("cboBaudRate");
             baud.SelectedIndex = (baud.SelectedIndex + 1) % baud.Items.Count;
             tree.SelectedNode = null;
